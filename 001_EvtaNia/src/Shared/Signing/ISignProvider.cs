@@ -1,0 +1,7 @@
+namespace EvtaNia.Shared.Signing
+{
+    public interface ISignProvider
+    {
+        SignResult Sign(byte[] data, string certificateSerialNumber);
+    }
+}

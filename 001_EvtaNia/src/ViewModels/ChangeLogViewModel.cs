@@ -1,0 +1,15 @@
+namespace EvtaNia.ViewModels
+{
+    public class ChangeLogViewModel : DialogViewModel
+    {
+        public ChangeLogViewModel()
+        {
+            LoadData();
+        }
+
+        private void LoadData()
+        {
+            
+        }
+    }
+}
