@@ -9,7 +9,6 @@ using SBX509;
 using SBCustomCertStorage;
 using System.Threading.Tasks;
 using SBPAdES;
-using SBPDFStorage;
 using static SBPAdES.__Global;
 using static SBPDFSecurity.__Global;
 
@@ -23,7 +22,6 @@ namespace LordaRen.DocSigner
     using System.Security.Cryptography.X509Certificates;
 
     using SBPDF;
-    using SBConstants;
 
     using SBHTTPSClient;
     using SBHTTPTSPClient;

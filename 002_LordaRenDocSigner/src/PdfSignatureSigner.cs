@@ -1,8 +1,6 @@
 namespace LordaRen.DocSigner
 {
 	using SBCMS;
-	using SBDataCoding;
-	using SBPKCS10;
 	using SBStrUtils;
 	using SBTSPCommon;
 	using SBUtils;

@@ -239,6 +239,10 @@ namespace LordaRen.DocSigner
         string ContentType { get; set; }
     }
 
+    public interface ICmsValidateParameter : IValidateParameter, ICmsParameter
+    {
+    }
+
     public interface IPdfSignatureParameter : ISignatureParameter
     {
         PdfSignatureType SignatureType { get; set; }
@@ -248,6 +252,10 @@ namespace LordaRen.DocSigner
         string Reason { get; set; }
         string Location { get; set; }
         string Author { get; set; }
+    }
+
+    public interface IPdfValidateParameter : IValidateParameter
+    {
     }
 
     public interface IPdfSignatureWidgetParameter

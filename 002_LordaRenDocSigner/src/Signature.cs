@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using SBX509;
 using SBCustomCertStorage;
-using SBHTTPSCommon;
 using SBHTTPSClient;
 using SBHTTPTSPClient;
 
@@ -20,22 +19,14 @@ namespace LordaRen.DocSigner
     using System.Security.Cryptography.X509Certificates;
 
     using SBWinCertStorage;
-    using SBMessageImprint;
-    using SBTSPClient;
     using SBHTTPTSPClient;
     using SBCustomCertStorage;
     using SBUtils;
     using SBX509;
     using SBX509Ext;
-    using SBPublicKeyCert;
-    using SBHashFunction;
     using SBRDN;
     using SBRandom;
-    using SBCertificateRequest;
     using SBPKCS12;
-    using SBConstants;
-    using SBAttrCertificate;
-    using SBAttrCertificateRevocationList;
     using System.Linq;
 
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.None)]
@@ -228,10 +219,10 @@ namespace LordaRen.DocSigner
         /// Keeps only chains whose first certificate has the signer's SHA-1 hash. If nothing
         /// matches, the returned store is empty.
         /// </summary>
-        protected TElMemoryCertStorage ReOrganizeStorage(SignatureCertificate signerCert, SignatureStorage storage, bool withChain)
+        protected TElMemoryCertStorage ReOrganizeStorage(SignatureCertificate signerCert, ISignatureStorage storage, bool withChain)
         {
             TElMemoryCertStorage store = new TElMemoryCertStorage();
-            TElCustomCertStorage inStore = storage.Storage;
+            TElCustomCertStorage inStore = ((SignatureStorage)storage).Storage;
 
             for (int i = 0; i < inStore.ChainCount; i++)
             {

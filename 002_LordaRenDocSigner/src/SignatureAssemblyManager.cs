@@ -5,7 +5,7 @@ using System.Reflection;
 namespace LordaRen.DocSigner
 {
 	/// <summary>
-	/// Provides a helper class for retrieving objects defined in the Brirerix.CommonLibrary.Signer.Client assembly.
+	/// Provides a helper class for retrieving objects defined in the LordaRen.DocSigner assembly.
 	/// </summary>
 	public static class SignatureAssemblyManager
 	{
@@ -23,7 +23,7 @@ namespace LordaRen.DocSigner
 		{
 			// The as-cast gives null instead of throwing when the type is not in the assembly or
 			// does not implement the interface. The same holds for every factory method here.
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.XmlSignature") as IXmlSignature;
+			return CreateInstance("LordaRen.DocSigner.XmlSignature") as IXmlSignature;
 		}
 
 		/// <summary>
@@ -32,7 +32,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of IPdfSignature</returns>
 		public static ISignature NewPdfSignature()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.PdfSignature") as ISignature;
+			return CreateInstance("LordaRen.DocSigner.PdfSignature") as ISignature;
 		}
 
 		/// <summary>
@@ -41,7 +41,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of ICmsSignature</returns>
 		public static ISignature NewCmsSignature()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.CmsSignature") as ISignature;
+			return CreateInstance("LordaRen.DocSigner.CmsSignature") as ISignature;
 		}
 
 		/// <summary>
@@ -50,7 +50,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of ICmsSignatureParameter</returns>
 		public static ICmsSignatureParameter NewCmsSignatureParameter()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.CmsSignatureParameter") as ICmsSignatureParameter;
+			return CreateInstance("LordaRen.DocSigner.CmsSignatureParameter") as ICmsSignatureParameter;
 		}
 
 		/// <summary>
@@ -59,7 +59,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of ICmsValidateParameter</returns>
 		public static ICmsValidateParameter NewCmsValidateParameter()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.CmsValidateParameter") as ICmsValidateParameter;
+			return CreateInstance("LordaRen.DocSigner.CmsValidateParameter") as ICmsValidateParameter;
 		}
 
 		/// <summary>
@@ -68,7 +68,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of IPdfSignatureParameter</returns>
 		public static IPdfSignatureParameter NewPdfSignatureParameter()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.PdfSignatureParameter") as IPdfSignatureParameter;
+			return CreateInstance("LordaRen.DocSigner.PdfSignatureParameter") as IPdfSignatureParameter;
 		}
 
 		/// <summary>
@@ -77,7 +77,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of IPdfValidateParameter</returns>
 		public static IPdfValidateParameter NewPdfValidateParameter()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.PdfValidateParameter") as IPdfValidateParameter;
+			return CreateInstance("LordaRen.DocSigner.PdfValidateParameter") as IPdfValidateParameter;
 		}
 
 		/// <summary>
@@ -86,7 +86,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of IXmlSignatureParameter</returns>
 		public static IXmlSignatureParameter NewXmlSignatureParameter()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.XmlSignatureParameter") as IXmlSignatureParameter;
+			return CreateInstance("LordaRen.DocSigner.XmlSignatureParameter") as IXmlSignatureParameter;
 		}
 
 		/// <summary>
@@ -95,7 +95,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of IXmlValidateParameter</returns>
 		public static IXmlValidateParameter NewXmlValidateParameter()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.XmlValidateParameter") as IXmlValidateParameter;
+			return CreateInstance("LordaRen.DocSigner.XmlValidateParameter") as IXmlValidateParameter;
 		}
 
 		/// <summary>
@@ -104,7 +104,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of SignatureFileStorage</returns>
 		public static ISignatureFileStorage NewSignatureFileStorage()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.SignatureFileStorage") as ISignatureFileStorage;
+			return CreateInstance("LordaRen.DocSigner.SignatureFileStorage") as ISignatureFileStorage;
 		}
 
 		/// <summary>
@@ -113,7 +113,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of SignatureTokenStorage</returns>
 		public static ISignatureTokenStorage NewSignatureTokenStorage()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.SignatureTokenStorage") as ISignatureTokenStorage;
+			return CreateInstance("LordaRen.DocSigner.SignatureTokenStorage") as ISignatureTokenStorage;
 		}
 
 		/// <summary>
@@ -122,7 +122,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of SignatureWindowsStorage</returns>
 		public static ISignatureWindowsStorage NewSignatureWindowsStorage()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.SignatureWindowsStorage") as ISignatureWindowsStorage;
+			return CreateInstance("LordaRen.DocSigner.SignatureWindowsStorage") as ISignatureWindowsStorage;
 		}
 
 		/// <summary>
@@ -131,7 +131,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of SignatureValidationResult</returns>
 		public static ISignatureValidationResult NewSignatureValidationResult()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.SignatureValidationResult") as ISignatureValidationResult;
+			return CreateInstance("LordaRen.DocSigner.SignatureValidationResult") as ISignatureValidationResult;
 		}
 
 		/// <summary>
@@ -140,7 +140,7 @@ namespace LordaRen.DocSigner
 		/// <returns>A new instance of IXAdESSignatureParameter</returns>
 		public static IXadesSignatureParameter NewXAdESSignatureParameter()
 		{
-			return CreateInstance("Brirerix.CommonLibrary.Signer.Client.XAdESSignatureParameter") as IXadesSignatureParameter;
+			return CreateInstance("LordaRen.DocSigner.XAdESSignatureParameter") as IXadesSignatureParameter;
 		}
 
 		/// <summary>
@@ -159,7 +159,7 @@ namespace LordaRen.DocSigner
 			{
 				Type signatureType;
 
-				signatureType = AssemblySignerClient.GetType("Brirerix.CommonLibrary.Signer.Client.PdfSignature");
+				signatureType = AssemblySignerClient.GetType("LordaRen.DocSigner.PdfSignature");
 				if(signatureType != null)
 				{
 					//Инициализируем библиотеку.
@@ -178,9 +178,9 @@ namespace LordaRen.DocSigner
 		#region Properties
 		private static Assembly assemblySignerClient = null;
 		/// <summary>
-		/// Returns the Brirerix.CommonLibrary.Signer.Client assemby.
+		/// Returns the LordaRen.DocSigner assemby.
 		/// </summary>
-		/// <exception cref="DllNotFoundException">Brirerix.CommonLibrary.Signer.Client.dll hasn't been found.</exception>
+		/// <exception cref="DllNotFoundException">LordaRen.DocSigner.dll hasn't been found.</exception>
 		public static Assembly AssemblySignerClient
 		{
 			get
@@ -188,7 +188,7 @@ namespace LordaRen.DocSigner
 				// Loaded once and cached. If LoadFrom throws, the field stays null and the next
 				// access tries again.
 				if (assemblySignerClient == null)
-					assemblySignerClient = Assembly.LoadFrom(GetFullAssemblyFileName("Brirerix.CommonLibrary.Signer.Client"));
+					assemblySignerClient = Assembly.LoadFrom(GetFullAssemblyFileName("LordaRen.DocSigner"));
 
 				return assemblySignerClient;
 			}
@@ -203,8 +203,8 @@ namespace LordaRen.DocSigner
 		private static string GetFullAssemblyFileName(string assemblyName)
 		{
 			// The suffix check is case-sensitive, so a name ending in ".DLL" gets a second suffix.
-			// Example: "Brirerix.CommonLibrary.Signer.Client" becomes
-			// "Brirerix.CommonLibrary.Signer.Client.dll".
+			// Example: "LordaRen.DocSigner" becomes
+			// "LordaRen.DocSigner.dll".
 			if (!assemblyName.EndsWith(".dll"))
 				assemblyName += ".dll";
 

@@ -1,8 +1,6 @@
 using SBUtils;
 using SBStrUtils;
-using SBJKS;
 using SBPKCS12;
-using SBPKCS7;
 using SBRandom;
 using SBX509;
 using System;

@@ -12,7 +12,6 @@ namespace LordaRen.DocSigner
 	using SBStrUtils;
 	using SBUtils;
 	using SBPKCS11CertStorage;
-	using SBCryptoProv;
 	using SBCryptoProvPKCS11;
 	using SBPKCS7Utils;
 

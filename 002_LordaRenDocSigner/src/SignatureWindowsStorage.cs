@@ -6,10 +6,6 @@ namespace LordaRen.DocSigner
 	using System.Security.Cryptography.X509Certificates;
 
 	using SBCustomCertStorage;
-	using SBMessageLabelSet;
-	using SBPKCS7Core;
-	using SBPKCS7;
-	using SBPKCS10;
 	using SBPKCS12;
 	using SBStrUtils;
 	using SBUtils;

@@ -1,17 +1,10 @@
 namespace LordaRen.DocSigner
 {
-	using SBConstants;
 	using SBUtils;
 	using SBX509;
 	using SBX509Ext;
 	using SBXMLCore;
-	using SBXMLDefs;
-	using SBXMLDSig;
-	using SBXMLDSigUtils;
-	using SBXMLEnc;
-	using SBXMLEncUtils;
 	using SBXMLSec;
-	using SBXMLTransformUtils;
 	using System.Runtime.InteropServices;
 
 	// -----------------------------------------------------------------------
