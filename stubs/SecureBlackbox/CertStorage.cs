@@ -26,6 +26,8 @@ namespace SBCustomCertStorage
 
 	public class TElCustomCertStorage : IDisposable
 	{
+		internal readonly List<TElX509Certificate> Items = new List<TElX509Certificate>();
+
 		public virtual int Count { get { throw new NotImplementedException(); } }
 		public virtual TElX509Certificate get_Certificates(int index) { throw new NotImplementedException(); }
 		public virtual void Add(TElX509Certificate certificate, bool copyPrivateKey) { throw new NotImplementedException(); }

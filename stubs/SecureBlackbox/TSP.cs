@@ -30,5 +30,11 @@ namespace SBHTTPTSPClient
 		public string URL { get; set; }
 		public bool IncludeCertificates { get; set; }
 		public int HashAlgorithm { get; set; }
+
+		/// <summary>
+		/// Hashes data with HashAlgorithm, sends an RFC 3161 request to URL and returns the DER-encoded
+		/// time-stamp token (a CMS ContentInfo); throws when the server fails or refuses.
+		/// </summary>
+		internal byte[] Timestamp(byte[] data) { throw new NotImplementedException(); }
 	}
 }

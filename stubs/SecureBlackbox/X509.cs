@@ -17,6 +17,9 @@ namespace SBX509
 
 	public class TElX509Certificate : IDisposable
 	{
+		/// <summary>The certificate, with its private key when one is present.</summary>
+		internal X509Certificate2 Certificate { get; set; }
+
 		public void LoadFromBuffer(byte[] buffer) { throw new NotImplementedException(); }
 		public int LoadFromBufferAuto(byte[] buffer, int start, int size, string password) { throw new NotImplementedException(); }
 		public void FromX509Certificate2(X509Certificate2 certificate) { throw new NotImplementedException(); }
@@ -90,6 +93,8 @@ namespace SBRDN
 	/// <summary>A distinguished name as a list of attribute type/value pairs.</summary>
 	public class TElRelativeDistinguishedName
 	{
+		internal System.Security.Cryptography.X509Certificates.X500DistinguishedName Name { get; set; }
+
 		public void Assign(TElRelativeDistinguishedName source) { throw new NotImplementedException(); }
 	}
 }
