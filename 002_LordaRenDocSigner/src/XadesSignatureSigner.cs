@@ -9,7 +9,7 @@ namespace LordaRen.DocSigner
 
 	// -----------------------------------------------------------------------
 	[ClassInterface(ClassInterfaceType.None)]
-	public class XadesSignatureSigner : XmlSignatureSigner
+	public class XadesSignatureSigner : XmlSignatureSigner, IXadesSignatureSigner
 	{
 		/// <summary>
 		/// Both setters are internal, so the values are filled inside this library. Each setter
