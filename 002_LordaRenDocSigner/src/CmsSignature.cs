@@ -31,6 +31,7 @@ namespace LordaRen.DocSigner
         {
             // A validate parameter is not a signing parameter, so input that is not CMS ends in an
             // ArgumentException here.
+            CheckValidateParameter(parameter);
             return GetSignatureInfo(GetMessage(parameter as ICmsValidateParameter));
         }
 
