@@ -1,6 +1,6 @@
 using EvtaNia;
 using EvtaNia.Resources;
-using EvtaNia.Shared.DI;
+using EvtaNia.Shared;
 using EvtaNia.Shared.Handlers;
 using EvtaNia.Shared.Helpers;
 using EvtaNia.Shared.Settings;
@@ -83,7 +83,7 @@ namespace EvtaNia
             // Browser setup runs before MainView is created and before any URL is loaded into it.
             DI.Instance.Browser.Configure();
 
-            _mainView = new MainView();
+            _mainView = new MainView() { DataContext = new MainViewModel() };
             // With OnMainWindowClose, closing _mainView ends the application even while other
             // windows are still open.
             base.ShutdownMode = ShutdownMode.OnMainWindowClose;

@@ -1,6 +1,6 @@
 using EvtaNia.Models;
 using EvtaNia.Resources;
-using EvtaNia.Shared.DI;
+using EvtaNia.Shared;
 using EvtaNia.Shared.Settings;
 using EvtaNia.Shared.Signing;
 using System;

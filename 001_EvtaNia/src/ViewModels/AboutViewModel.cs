@@ -1,8 +1,6 @@
 using EvtaNia.Models;
 using EvtaNia.Resources;
 using EvtaNia.Shared;
-using EvtaNia.Shared.DocSigner.Models;
-using EvtaNia.Shared.DocSigner.Services;
 using EvtaNia.Shared.Helpers;
 using EvtaNia.Shared.Settings;
 using EvtaNia.ViewModels.Commands;

@@ -1,8 +1,6 @@
-using EvtaNia.CustomControls;
 using EvtaNia.Models;
 using EvtaNia.Resources;
 using EvtaNia.Shared;
-using EvtaNia.Shared.Extensions;
 using EvtaNia.Shared.Helpers;
 using EvtaNia.Shared.Settings;
 using EvtaNia.ViewModels.Commands;
@@ -206,7 +204,6 @@ namespace EvtaNia.ViewModels
 			LoadBookmarks();
 			LoadCredentialsBookmark();
 			LoadCredentials();
-			// If the stored code is not in Languages, Language is null and this read throws.
 			_originalLanguageCode = Language.Code;
 
 			ChooseSignCertCommand = new DelegateCommand(ChooseSignCert);
@@ -232,7 +229,7 @@ namespace EvtaNia.ViewModels
 			UsePrintDialog = SettingsManager.Instance.UsePrintDialog;
 			SignCertificate = SettingsManager.Instance.SignCertificate;
 			DownloadFolder = SettingsManager.Instance.DownloadFolder;
-			Language = Languages.FirstOrDefault(l => l.Code == SettingsManager.Instance.LanguageCode);
+			Language = Languages.FirstOrDefault(l => l.Code == SettingsManager.Instance.LanguageCode) ?? Languages.First();
 		}
 
 		void SaveGeneral()

@@ -215,6 +215,10 @@ namespace EvtaNia.Views
                 }
             });
         }
+        private void RefreshButton_Click(object sender, RoutedEventArgs e)
+        {
+            Browser.Reload();
+        }
         private void AddressTextBox_KeyUp(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Return)

@@ -12,7 +12,7 @@ namespace EvtaNia.Shared.Helpers
         /// <param name="unsecuredString"></param>
         /// <param name="readOnly">Defines whether the resulting instance should be read-only or not.</param>
         /// <returns></returns>
-        public static SecureString SecureString(string unsecuredString, bool readOnly = true)
+        public static SecureString SecureString(this string unsecuredString, bool readOnly = true)
         {
             // Convert String to SecureString.
             var ss = new SecureString();
@@ -31,7 +31,7 @@ namespace EvtaNia.Shared.Helpers
         /// </summary>
         /// <param name="securedString"></param>
         /// <returns></returns>
-        public static string UnsecureString(SecureString securedString)
+        public static string UnsecureString(this SecureString securedString)
         {
             // Convert SecureString to String.
             if (securedString == null)

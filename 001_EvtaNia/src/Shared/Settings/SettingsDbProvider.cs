@@ -22,7 +22,7 @@ namespace EvtaNia.Shared.Settings
 
         public void SetSettings(string key, string value)
         {
-            DbStorage.Use(db => DbStorage.Upsert(
+            DbStorage.Use(db => DbStorage.Upsert<SettingsDbEntity>(
                 db,
                 SettingsEntity,
                 se => se.Name == key,
@@ -44,7 +44,7 @@ namespace EvtaNia.Shared.Settings
 
         public void SetStoredDomain(StoredDomainModel storedDomain)
         {
-            DbStorage.Use(db => DbStorage.Upsert(
+            DbStorage.Use(db => DbStorage.Upsert<StoredDomainModel>(
                 db,
                 StoredDomainEntity,
                 se => se.Url == storedDomain.Url,

@@ -40,7 +40,7 @@ namespace EvtaNia.Shared.Signing
                     InputPath = input,
                     OutputPath = output,
                     Reason = "WebLIMS podepisování",
-                    SignatureType = PdfSignatureType.Adobe_PPKMS,
+                    SignatureType = PdfSignatureType.PDF,
                     Invisible = false,
                     SignatureHashAlgorithm = HashSignatureAlgorithm.SHA256,
                     SignatureWidget = new PdfSignatureWidgetParameter

@@ -14,7 +14,7 @@ namespace EvtaNia.Views.Controls
             nameof(Title), typeof(string), typeof(DownloadItem), new FrameworkPropertyMetadata());
 
         public static readonly DependencyProperty StatusProperty = DependencyProperty.Register(
-            nameof(Status), typeof(DownloadItemStatus), typeof(DownloadItem), new FrameworkPropertyMetadata());
+            nameof(Status), typeof(DownloadItemStatus), typeof(DownloadItem), new FrameworkPropertyMetadata(DownloadItemStatus.Waiting, (d, e) => ((DownloadItem)d).TitleText.Style = ((DownloadItem)d).TitleStyle));
 
         public static readonly DependencyProperty PercentProperty = DependencyProperty.Register(
             nameof(Percent), typeof(int), typeof(DownloadItem), new FrameworkPropertyMetadata());
