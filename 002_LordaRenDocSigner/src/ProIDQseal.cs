@@ -111,13 +111,13 @@ namespace LordaRen.DocSigner
                     {
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                        using (var httpResponse = await httpClient.SendAsync(requestMessage))
+                        using (var httpResponse = await httpClient.SendAsync(requestMessage).ConfigureAwait(false))
                         {
                             // A non-success status throws HttpRequestException before the body is
                             // read.
                             httpResponse.EnsureSuccessStatusCode();
 
-                            var content = await httpResponse.Content.ReadAsStringAsync();
+                            var content = await httpResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
                             var serviceResponse = DeserializeResponse(content);
                             // Both fields are decoded whichever one is returned, so a missing
                             // Signature or Certificate makes FromBase64String throw.
