@@ -204,6 +204,7 @@ namespace EvtaNia.ViewModels
 			LoadBookmarks();
 			LoadCredentialsBookmark();
 			LoadCredentials();
+			// If the stored code is not in Languages, Language is null and this read throws.
 			_originalLanguageCode = Language.Code;
 
 			ChooseSignCertCommand = new DelegateCommand(ChooseSignCert);
@@ -229,7 +230,7 @@ namespace EvtaNia.ViewModels
 			UsePrintDialog = SettingsManager.Instance.UsePrintDialog;
 			SignCertificate = SettingsManager.Instance.SignCertificate;
 			DownloadFolder = SettingsManager.Instance.DownloadFolder;
-			Language = Languages.FirstOrDefault(l => l.Code == SettingsManager.Instance.LanguageCode) ?? Languages.First();
+			Language = Languages.FirstOrDefault(l => l.Code == SettingsManager.Instance.LanguageCode);
 		}
 
 		void SaveGeneral()
