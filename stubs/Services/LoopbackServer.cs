@@ -1,3 +1,5 @@
+// Stand-in for outside servers the library talks to (see README): the common loopback HTTP listener of the
+// time-stamp server and the sealing service; it binds 127.0.0.1 only, at the port the caller chooses.
 using System;
 using System.IO;
 using System.Net;

@@ -1,4 +1,4 @@
-// Runs one loopback stand-in until Ctrl+C: tsa|seal <port> [user password]
+// Stand-ins for outside servers (see README). Runs one loopback stand-in until Ctrl+C: tsa|seal <port> [user password]
 using System;
 using System.Threading;
 using LordaRen.Services;

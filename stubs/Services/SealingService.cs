@@ -1,3 +1,5 @@
+// Stand-in for the external sealing service that ProIDQseal posts to, which cannot be had here: a loopback
+// service that checks the credentials, signs the posted hash with its own key and returns it with its certificate.
 using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

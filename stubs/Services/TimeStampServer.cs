@@ -1,3 +1,5 @@
+// Stand-in for an RFC 3161 time-stamp server, which cannot be had here: a loopback service that answers a
+// time-stamp request with a token it signs (BouncyCastle) over the request's message imprint with its own certificate.
 using System;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
