@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -11,6 +12,7 @@ using System.Text;
 using System.Threading.Tasks;
 using CefSharp;
 using EvtaNia.Models;
+using EvtaNia.Resources;
 using EvtaNia.Services;
 using EvtaNia.Shared;
 using EvtaNia.Shared.Handlers;
@@ -283,6 +285,28 @@ namespace EvtaNia.Tests
 		{
 			public List<string> Paths;
 			public void Continue(List<string> filePaths) => Paths = filePaths;
+		}
+
+		[Fact]
+		public void LocalizationHelper_StoredLanguageSelectsUITexts()
+		{
+			// App applies the stored code with the internal LocalizationHelper.SetLanguage.
+			var setLanguage = typeof(UI).Assembly.GetType("EvtaNia.Shared.Helpers.LocalizationHelper").GetMethod("SetLanguage");
+			var (culture, defaultCulture, stored) = (CultureInfo.CurrentUICulture, CultureInfo.DefaultThreadCurrentUICulture, Settings.LanguageCode);
+			try
+			{
+				foreach (var (code, text) in new[] { ("en-US", "Settings"), ("sk-SK", "Nastavenia"), ("cs-CZ", "Nastavení") })
+				{
+					Settings.LanguageCode = code;
+					setLanguage.Invoke(null, new object[] { Settings.LanguageCode });
+					Assert.Equal(text, UI.SettingsView_Title);
+				}
+			}
+			finally
+			{
+				Settings.LanguageCode = stored;
+				(CultureInfo.CurrentUICulture, CultureInfo.DefaultThreadCurrentUICulture) = (culture, defaultCulture);
+			}
 		}
 
 		// Posts data through the program to a loopback listener that answers with status.
