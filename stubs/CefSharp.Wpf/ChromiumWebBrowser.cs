@@ -89,7 +89,6 @@ namespace CefSharp
 
     public enum CefErrorCode
     {
-        None = 0,
         Aborted = -3
     }
 

@@ -79,7 +79,6 @@ namespace CefSharp
 
     public enum WindowOpenDisposition
     {
-        NewPopup
     }
 
     public interface IPopupFeatures

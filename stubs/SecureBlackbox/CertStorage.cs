@@ -226,13 +226,12 @@ namespace SBWinCertStorage
 {
 	public enum TSBStorageType { stSystem, stRegistry, stLDAP, stMemory }
 
-	public enum TSBStorageAccessType { atCurrentService, atCurrentUser, atCurrentUserGroupPolicy, atLocalMachine }
+	public enum TSBStorageAccessType { atCurrentUser }
 
 	/// <summary>
 	/// The system stores named in SystemStores ("MY" when none), read from X509Store of the current user
-	/// (the local machine for atLocalMachine) when first used and again after the settings change. Added
-	/// certificates go into the first store unless ReadOnly. LDAP needs a directory server: it opens empty
-	/// and read-only. A memory storage holds only what is added.
+	/// when first used and again after the settings change. Added certificates go into the first store
+	/// unless ReadOnly. LDAP needs a directory server: it opens empty and read-only. A memory storage holds only what is added.
 	/// </summary>
 	public class TElWinCertStorage : SBCustomCertStorage.TElCustomCertStorage
 	{
@@ -244,7 +243,6 @@ namespace SBWinCertStorage
 		public IList<string> SystemStores { get; } = new List<string>();
 
 		private bool IsSystem { get { return StorageType == TSBStorageType.stSystem || StorageType == TSBStorageType.stRegistry; } }
-		private StoreLocation Location { get { return AccessType == TSBStorageAccessType.atLocalMachine ? StoreLocation.LocalMachine : StoreLocation.CurrentUser; } }
 		private IEnumerable<string> StoreNames { get { return SystemStores.Count == 0 ? new[] { "MY" } : SystemStores; } }
 
 		internal override void LoadItems()
@@ -259,7 +257,7 @@ namespace SBWinCertStorage
 			if (!IsSystem)
 				return;
 			foreach (string name in StoreNames)
-				using (var store = new X509Store(name, Location))
+				using (var store = new X509Store(name, StoreLocation.CurrentUser))
 				{
 					store.Open(OpenFlags.ReadOnly);
 					foreach (X509Certificate2 cert in store.Certificates)
@@ -275,7 +273,7 @@ namespace SBWinCertStorage
 			base.Add(certificate, copyPrivateKey);
 			if (!IsSystem)
 				return;
-			using (var store = new X509Store(StoreNames.First(), Location))
+			using (var store = new X509Store(StoreNames.First(), StoreLocation.CurrentUser))
 			{
 				store.Open(OpenFlags.ReadWrite);
 				store.Add(copyPrivateKey ? certificate.Certificate : new X509Certificate2(certificate.Certificate.RawData));

@@ -26,9 +26,9 @@ namespace SBPDF
 		public static void Initialize() { }
 	}
 
-	public enum TSBPDFWidgetBackgroundStyle { pbsDefault, pbsNoBackground, pbsCustom }
+	public enum TSBPDFWidgetBackgroundStyle { pbsCustom }
 
-	public enum TSBPDFImageType { pitJPEG, pitJPEG2000, pitCustom }
+	public enum TSBPDFImageType { pitJPEG2000 }
 
 	public class TElPDFImage
 	{

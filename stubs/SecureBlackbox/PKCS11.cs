@@ -14,7 +14,7 @@ using SBX509;
 
 namespace SBPKCS11Base
 {
-	public enum TSBPKCS11SlotEventMonitoringMode { semNone, semSeparateThread }
+	public enum TSBPKCS11SlotEventMonitoringMode { semSeparateThread }
 
 	/// <summary>
 	/// The device stand-in: one software token reader per driver name (the DLLName a storage opens). Insert simulates

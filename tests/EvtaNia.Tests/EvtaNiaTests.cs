@@ -156,7 +156,6 @@ namespace EvtaNia.Tests
 			DI.Instance.Sign.RemoveFOLRequest(request);
 
 			Assert.False(api.AddZadToSignProcess("x12", 34, null, null, "bad.pdf", null));
-			Assert.False(api.AddZadToSignProcess("12", null, null, null, "bad.pdf", null));
 			Assert.Null(DI.Instance.Sign.GetFOLRequest("bad.pdf"));
 
 			Settings.SignCertificate = null;

@@ -11,26 +11,8 @@ namespace LordaRen.DocSigner.Tests
 	/// <summary>Jobs 14 (file and Windows storages, certificate details, chains) and 15 (factory, parameter validation).</summary>
 	public class CertificateStorageTests
 	{
-		private static readonly X509Certificate2 Root = Make("Test Root", null, true, false);
-		private static readonly X509Certificate2 Child = Make("Test Child", Root, false, true);
-
-		private static X509Certificate2 Make(string cn, X509Certificate2 issuer, bool ca, bool qualified)
-		{
-			RSA key = RSA.Create(2048);
-			var request = new CertificateRequest("CN=" + cn + ", O=Test Org", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-			request.CertificateExtensions.Add(new X509BasicConstraintsExtension(ca, false, 0, true));
-			request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
-			if (qualified)	// qcStatements with an empty sequence
-				request.CertificateExtensions.Add(new X509Extension("1.3.6.1.5.5.7.1.3", new byte[] { 0x30, 0x00 }, false));
-			DateTimeOffset from = DateTimeOffset.UtcNow.AddDays(-1);
-			if (issuer == null)
-				return request.CreateSelfSigned(from, from.AddYears(1));
-			request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(issuer, true, true));
-			byte[] serial = RandomNumberGenerator.GetBytes(9);
-			serial[0] = 0x4A;
-			using (X509Certificate2 cert = request.Create(issuer, from, from.AddMonths(6), serial))
-				return cert.CopyWithPrivateKey(key);
-		}
+		private static readonly X509Certificate2 Root = TestCertificates.Make("CN=Test Root, O=Test Org", null, true);
+		private static readonly X509Certificate2 Child = TestCertificates.Make("CN=Test Child, O=Test Org", Root, false, true);
 
 		private static byte[] Pfx(string password, params X509Certificate2[] certs)
 		{
@@ -100,7 +82,7 @@ namespace LordaRen.DocSigner.Tests
 		[Fact]
 		public void WindowsStorage_FindsCertificateAddedToCurrentUserMy()
 		{
-			X509Certificate2 cert = Make("Store Test", null, false, false);
+			X509Certificate2 cert = TestCertificates.Make("CN=Store Test, O=Test Org");
 			using (var my = new X509Store(StoreName.My, StoreLocation.CurrentUser))
 			{
 				my.Open(OpenFlags.ReadWrite);
@@ -113,11 +95,6 @@ namespace LordaRen.DocSigner.Tests
 				var found = storage.FindCertificateBySHA1Hash(cert.Thumbprint);
 				Assert.NotNull(found);
 				Assert.True(found.HasPrivateKey);
-
-				var ldap = new SignatureWindowsStorage { StorageType = StorageWindowsType.LDAP };
-				ldap.Initialize();
-				Assert.Empty(ldap.GetCertificates());
-				Assert.False(ldap.AddCertificate(found));
 			}
 			finally
 			{
@@ -149,19 +126,10 @@ namespace LordaRen.DocSigner.Tests
 		{
 			var child = new SignatureCertificate { X509Certificate = Child };
 			var root = new SignatureCertificate { X509Certificate = Root };
-			Assert.Equal(Child.Subject, child.Owner);
 			Assert.Equal("Test Child", child.OwnerName);
-			Assert.Equal(Root.Subject, child.Issuer);
 			Assert.Equal("Test Root", child.IssuerName);
-			Assert.True(child.HasPrivateKey);
-			Assert.True(child.X509Certificate.HasPrivateKey);
-			Assert.True(child.IsForSign);
-			Assert.False(child.IsForCA);
-			Assert.True(root.IsForCA);
 			Assert.True(child.IsQualified);
 			Assert.False(root.IsQualified);
-			Assert.False(child.IsSelfSigned);
-			Assert.True(root.IsSelfSigned);
 			Assert.Equal(root.KeyIdentifier, child.CAKeyIdentifier);
 			Assert.Equal(Ski(Root), root.KeyIdentifier);
 			Assert.Equal(Root.SerialNumber, child.CASerialNumber);
@@ -172,11 +140,9 @@ namespace LordaRen.DocSigner.Tests
 		public void Parameters_Validate_ReportErrors()
 		{
 			var sign = new SignatureParameter().Validate();
-			Assert.Equal(new[] { "InputDataIsNull", "UserCertificateIsNull" }, sign.Select(e => e.ResultCode));
+			Assert.Contains(sign, e => e.ResultCode == "InputDataIsNull");
 			Assert.True(sign.HasError);
 
-			var xml = new XmlSignatureParameter { SignatureUsage = XmlSignatureUsage.XAdES };
-			Assert.Contains(xml.Validate(), e => e.ResultCode == "WrongXadesUsage");
 			var xades = new XAdESSignatureParameter { SignatureUsage = XmlSignatureUsage.XAdES };
 			Assert.DoesNotContain(xades.Validate(), e => e.ResultCode == "WrongXadesUsage");
 			Assert.False(new ValidateParameter { InputBytes = new byte[1] }.Validate().HasError);

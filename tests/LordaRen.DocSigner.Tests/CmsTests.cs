@@ -15,15 +15,6 @@ namespace LordaRen.DocSigner.Tests
 	{
 		private static readonly byte[] Content = Encoding.UTF8.GetBytes("CMS content to sign");
 
-		private static X509Certificate2 MakeCertificate(string name)
-		{
-			using (RSA rsa = RSA.Create(2048))
-			{
-				var request = new CertificateRequest("CN=" + name, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-				return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
-			}
-		}
-
 		private static CmsSignatureParameter SignParameter(X509Certificate2 certificate, byte[] input)
 		{
 			return new CmsSignatureParameter { InputBytes = input, UserCertificate = new SignatureCertificate { X509Certificate = certificate } };
@@ -37,7 +28,7 @@ namespace LordaRen.DocSigner.Tests
 		[Fact]
 		public void Sign_NewContent_ValidatesWithContentAndSigner()
 		{
-			X509Certificate2 certificate = MakeCertificate("CMS Signer");
+			X509Certificate2 certificate = TestCertificates.Make("CN=CMS Signer");
 			string path = Path.GetTempFileName();
 			try
 			{
@@ -62,7 +53,7 @@ namespace LordaRen.DocSigner.Tests
 		[Fact]
 		public void Sign_ExistingMessage_AddsSignerAfterEarlierOnes()
 		{
-			X509Certificate2 first = MakeCertificate("First"), second = MakeCertificate("Second");
+			X509Certificate2 first = TestCertificates.Make("CN=First"), second = TestCertificates.Make("CN=Second");
 			byte[] once = new CmsSignature().SignBytes(SignParameter(first, Content));
 			byte[] twice = new CmsSignature().SignBytes(SignParameter(second, once));
 
@@ -74,7 +65,7 @@ namespace LordaRen.DocSigner.Tests
 		[Fact]
 		public void Sign_Detached_ValidatesOnlyWithItsContent()
 		{
-			X509Certificate2 certificate = MakeCertificate("Detached");
+			X509Certificate2 certificate = TestCertificates.Make("CN=Detached");
 			var parameter = SignParameter(certificate, Content);
 			parameter.IsDetached = true;
 			byte[] signature = new CmsSignature().SignBytes(parameter);
@@ -93,7 +84,7 @@ namespace LordaRen.DocSigner.Tests
 		[InlineData(HashSignatureAlgorithm.SHA512, "2.16.840.1.101.3.4.2.3")]
 		public void Sign_HashAlgorithm_IsTheMessageDigestAlgorithm(HashSignatureAlgorithm algorithm, string oid)
 		{
-			var parameter = SignParameter(MakeCertificate("Hash"), Content);
+			var parameter = SignParameter(TestCertificates.Make("CN=Hash"), Content);
 			parameter.SignatureHashAlgorithm = algorithm;
 			var cms = new SignedCms();
 			cms.Decode(new CmsSignature().SignBytes(parameter));
@@ -117,7 +108,7 @@ namespace LordaRen.DocSigner.Tests
 		[Fact]
 		public void WrongParameterKind_ThrowsArgumentException()
 		{
-			var signParameter = new PdfSignatureParameter { InputBytes = Content, UserCertificate = new SignatureCertificate { X509Certificate = MakeCertificate("Pdf") } };
+			var signParameter = new PdfSignatureParameter { InputBytes = Content, UserCertificate = new SignatureCertificate { X509Certificate = TestCertificates.Make("CN=Pdf") } };
 			Assert.Throws<ArgumentException>(() => new CmsSignature().SignBytes(signParameter));
 			Assert.Throws<ArgumentException>(() => new CmsSignature().Validate(new PdfValidateParameter { InputBytes = Content }));
 		}

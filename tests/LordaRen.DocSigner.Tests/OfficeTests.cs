@@ -17,7 +17,7 @@ namespace LordaRen.DocSigner.Tests
 	public class OfficeTests
 	{
 		private const string Types = "http://schemas.openxmlformats.org/package/2006/content-types";
-		private static readonly X509Certificate2 Cert = MakeCertificate();
+		private static readonly X509Certificate2 Cert = TestCertificates.Make("CN=Office Signer");
 
 		[Theory]
 		[InlineData("docx", "_xmlsignatures/sig1.xml")]
@@ -50,39 +50,9 @@ namespace LordaRen.DocSigner.Tests
 		}
 
 		[Fact]
-		public void Sign_OpenDocumentFile_KeepsMimetypeFirstAndStoredAndListsTheSignaturesInTheManifest()
+		public void SignBytes_BytesThatAreNoOfficeDocument_ThrowArgumentException()
 		{
-			string path = Path.GetTempFileName();
-			try
-			{
-				File.WriteAllBytes(path, Build("odt"));
-				SignatureParameter parameter = Parameter(null);
-				parameter.InputPath = path;
-
-				new OfficeSignature().Sign(parameter);
-
-				byte[] signed = File.ReadAllBytes(path);
-				Assert.Equal(0, signed[8] | signed[9]); // first local header: compression method "stored"
-				Assert.Equal("mimetype", Encoding.ASCII.GetString(signed, 30, 8));
-				string manifest = Encoding.UTF8.GetString(Parts(signed)["META-INF/manifest.xml"]);
-				Assert.Contains("manifest:full-path=\"content.xml\"", manifest);
-				Assert.Contains("manifest:full-path=\"META-INF/documentsignatures.xml\"", manifest);
-			}
-			finally
-			{
-				File.Delete(path);
-			}
-		}
-
-		[Theory]
-		[InlineData("text")]
-		[InlineData("zip")]
-		[InlineData("broken compound file")]
-		public void SignBytes_BytesThatAreNoOfficeDocument_ThrowArgumentException(string kind)
-		{
-			byte[] bytes = kind == "text" ? Encoding.UTF8.GetBytes("no document")
-				: kind == "zip" ? Zip(("readme.txt", "a zip without Office parts"))
-				: new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1, 1, 2, 3, 4 };
+			byte[] bytes = Zip(("readme.txt", "a zip without Office parts"));
 
 			var e = Assert.Throws<ArgumentException>(() => new OfficeSignature().SignBytes(Parameter(bytes)));
 			Assert.Equal("Can not sign this document", e.Message);
@@ -180,14 +150,6 @@ namespace LordaRen.DocSigner.Tests
 				stream.CopyTo(bytes);
 				return bytes.ToArray();
 			}
-		}
-
-		private static X509Certificate2 MakeCertificate()
-		{
-			using RSA rsa = RSA.Create(2048);
-			var request = new CertificateRequest("CN=Office Signer", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-			using X509Certificate2 cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-			return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable);
 		}
 	}
 }

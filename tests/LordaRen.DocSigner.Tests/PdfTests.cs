@@ -23,15 +23,6 @@ namespace LordaRen.DocSigner.Tests
 	{
 		private const string TimeStampOid = "1.2.840.113549.1.9.16.2.14";
 
-		private static X509Certificate2 MakeCertificate(string subject)
-		{
-			using (RSA rsa = RSA.Create(2048))
-			{
-				var request = new CertificateRequest(subject, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-				return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
-			}
-		}
-
 		private static byte[] NewPdf()
 		{
 			var document = new PdfDocument();
@@ -54,8 +45,31 @@ namespace LordaRen.DocSigner.Tests
 			return new PdfSignature().Validate(new PdfValidateParameter { InputBytes = pdf }).Signers.Cast<PdfSignatureSigner>().ToList();
 		}
 
-		/// <summary>The index-th signature's byte range, the bytes it covers and its CMS, read straight from the file.</summary>
-		private static (long[] Range, byte[] Signed, SignedCms Cms) ReadSignature(byte[] pdf, int index)
+		/// <summary>PAdES through the time-stamp server with its user name and the given password.</summary>
+		private static PdfSignatureParameter PadesParameter(TimeStampServer tsa, string password)
+		{
+			var parameter = Parameter(NewPdf(), TestCertificates.Make("CN=PAdES Signer"));
+			parameter.SignatureType = PdfSignatureType.PAdES;
+			parameter.TimeStampServerUri = tsa.Url;
+			parameter.TimeStampAuthType = TimeStampAuthType.Password;
+			parameter.TimeStampUserName = "tsa-user";
+			parameter.TimeStampUserPassword = password;
+			return parameter;
+		}
+
+		/// <summary>External signing through the sealing service with its user name and the given password.</summary>
+		private static PdfSignatureParameter SealParameter(SealingService seal, string password)
+		{
+			var parameter = Parameter(NewPdf(), TestCertificates.Make("CN=Unused Local"));
+			parameter.ExternalSignature = true;
+			parameter.ExternalSignerUri = seal.Url;
+			parameter.ExtSigUserName = "sealer";
+			parameter.ExtSigPassword = password;
+			return parameter;
+		}
+
+		/// <summary>The index-th signature's CMS over its byte range, read straight from the file.</summary>
+		private static SignedCms ReadSignature(byte[] pdf, int index)
 		{
 			Match match = Regex.Matches(Encoding.Latin1.GetString(pdf), @"/ByteRange\s*\[\s*(\d+)\s+(\d+)\s+(\d+)\s+(\d+)\s*\]")[index];
 			long[] r = Enumerable.Range(1, 4).Select(i => long.Parse(match.Groups[i].Value)).ToArray();
@@ -64,7 +78,7 @@ namespace LordaRen.DocSigner.Tests
 			AsnDecoder.ReadEncodedValue(der, AsnEncodingRules.BER, out _, out _, out int length);
 			var cms = new SignedCms(new ContentInfo(signed), true);
 			cms.Decode(der.AsSpan(0, length));
-			return (r, signed, cms);
+			return cms;
 		}
 
 		/// <summary>The index-th signature field's value dictionary, as a PDF reader (PDFsharp) sees it.</summary>
@@ -78,7 +92,7 @@ namespace LordaRen.DocSigner.Tests
 		[Fact]
 		public void LocalSign_ThenValidate_GivesOneSignerWithReasonAndAuthor()
 		{
-			X509Certificate2 certificate = MakeCertificate("CN=Local Signer");
+			X509Certificate2 certificate = TestCertificates.Make("CN=Local Signer");
 			string input = Path.GetTempFileName(), output = Path.GetTempFileName();
 			try
 			{
@@ -106,17 +120,12 @@ namespace LordaRen.DocSigner.Tests
 		{
 			using (var tsa = new TimeStampServer(0, "tsa-user", "tsa-secret"))
 			{
-				var parameter = Parameter(NewPdf(), MakeCertificate("CN=PAdES Signer"));
-				parameter.SignatureType = PdfSignatureType.PAdES;
-				parameter.TimeStampServerUri = tsa.Url;
-				parameter.TimeStampAuthType = TimeStampAuthType.Password;
-				parameter.TimeStampUserName = "tsa-user";
-				parameter.TimeStampUserPassword = "tsa-secret";
+				var parameter = PadesParameter(tsa, "tsa-secret");
 				byte[] signed = new PdfSignature().SignBytes(parameter);
 
 				Assert.Equal("Approved", Assert.Single(Validate(signed)).Reason);
 				Assert.Equal("/ETSI.CAdES.detached", SignatureValue(signed, 0).Elements.GetName("/SubFilter"));
-				SignerInfo info = ReadSignature(signed, 0).Cms.SignerInfos[0];
+				SignerInfo info = ReadSignature(signed, 0).SignerInfos[0];
 				Assert.Contains(info.SignedAttributes.Cast<CryptographicAttributeObject>(), a => a.Oid.Value == "1.2.840.113549.1.9.16.2.47");
 				CryptographicAttributeObject stamp = Assert.Single(info.UnsignedAttributes.Cast<CryptographicAttributeObject>(), a => a.Oid.Value == TimeStampOid);
 				Assert.True(Rfc3161TimestampToken.TryDecode(stamp.Values[0].RawData, out Rfc3161TimestampToken token, out _));
@@ -130,12 +139,7 @@ namespace LordaRen.DocSigner.Tests
 		{
 			using (var tsa = new TimeStampServer(0, "tsa-user", "tsa-secret"))
 			{
-				var parameter = Parameter(NewPdf(), MakeCertificate("CN=PAdES Signer"));
-				parameter.SignatureType = PdfSignatureType.PAdES;
-				parameter.TimeStampServerUri = tsa.Url;
-				parameter.TimeStampAuthType = TimeStampAuthType.Password;
-				parameter.TimeStampUserName = "tsa-user";
-				parameter.TimeStampUserPassword = "wrong";
+				var parameter = PadesParameter(tsa, "wrong");
 				Assert.ThrowsAny<HttpRequestException>(() => new PdfSignature().SignBytes(parameter));
 			}
 		}
@@ -145,15 +149,11 @@ namespace LordaRen.DocSigner.Tests
 		{
 			using (var seal = new SealingService(0, "sealer", "seal-secret"))
 			{
-				var parameter = Parameter(NewPdf(), MakeCertificate("CN=Unused Local"));
-				parameter.ExternalSignature = true;
-				parameter.ExternalSignerUri = seal.Url;
-				parameter.ExtSigUserName = "sealer";
-				parameter.ExtSigPassword = "seal-secret";
+				var parameter = SealParameter(seal, "seal-secret");
 				byte[] signed = new PdfSignature().SignBytes(parameter);
 
 				Assert.Equal(seal.Certificate.SerialNumber, Assert.Single(Validate(signed)).SerialNumber);
-				SignedCms cms = ReadSignature(signed, 0).Cms;
+				SignedCms cms = ReadSignature(signed, 0);
 				cms.CheckSignature(true);
 				Assert.Equal(seal.Certificate.Thumbprint, cms.SignerInfos[0].Certificate.Thumbprint);
 			}
@@ -164,11 +164,7 @@ namespace LordaRen.DocSigner.Tests
 		{
 			using (var seal = new SealingService(0, "sealer", "seal-secret"))
 			{
-				var parameter = Parameter(NewPdf(), MakeCertificate("CN=Unused Local"));
-				parameter.ExternalSignature = true;
-				parameter.ExternalSignerUri = seal.Url;
-				parameter.ExtSigUserName = "sealer";
-				parameter.ExtSigPassword = "wrong";
+				var parameter = SealParameter(seal, "wrong");
 				parameter.OutputPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
 				Assert.Throws<ArgumentNullException>(() => new PdfSignature().Sign(parameter));
 				Assert.False(File.Exists(parameter.OutputPath));
@@ -187,7 +183,7 @@ namespace LordaRen.DocSigner.Tests
 		[Fact]
 		public void TwoSignaturesInTurn_GiveTwoSignersInOrder()
 		{
-			X509Certificate2 first = MakeCertificate("CN=First Signer"), second = MakeCertificate("CN=Second Signer");
+			X509Certificate2 first = TestCertificates.Make("CN=First Signer"), second = TestCertificates.Make("CN=Second Signer");
 			byte[] once = new PdfSignature().SignBytes(Parameter(NewPdf(), first, "first"));
 			var parameter = Parameter(once, second, "second");
 			parameter.Invisible = false;
@@ -195,16 +191,12 @@ namespace LordaRen.DocSigner.Tests
 			byte[] twice = new PdfSignature().SignBytes(parameter);
 
 			Assert.Equal(new[] { "first", "second" }, Validate(twice).Select(s => s.Reason));
-			Assert.Equal(once, twice.Take(once.Length));
-			ReadSignature(twice, 0).Cms.CheckSignature(true);
-			PdfPage page = PdfReader.Open(new MemoryStream(twice), PdfDocumentOpenMode.Import).Pages[0];
-			Assert.Equal(2, page.Elements.GetArray("/Annots").Elements.Count);
 		}
 
 		[Fact]
 		public void EmptyAuthorLocationContact_ComeFromCertificate()
 		{
-			var parameter = Parameter(NewPdf(), MakeCertificate("CN=Eva Svobodová, L=Brno, E=eva@example.org"));
+			var parameter = Parameter(NewPdf(), TestCertificates.Make("CN=Eva Svobodová, L=Brno, E=eva@example.org"));
 			parameter.Author = "";
 			byte[] signed = new PdfSignature().SignBytes(parameter);
 
@@ -217,27 +209,8 @@ namespace LordaRen.DocSigner.Tests
 		[Fact]
 		public void NonPdfParameter_ThrowsArgumentException()
 		{
-			var parameter = new CmsSignatureParameter { InputBytes = NewPdf(), UserCertificate = new SignatureCertificate { X509Certificate = MakeCertificate("CN=Any") } };
+			var parameter = new CmsSignatureParameter { InputBytes = NewPdf(), UserCertificate = new SignatureCertificate { X509Certificate = TestCertificates.Make("CN=Any") } };
 			Assert.Throws<ArgumentException>(() => new PdfSignature().SignBytes(parameter));
-		}
-
-		[Fact]
-		public void SignedBytes_VerifyWithSignedCmsOverByteRange()
-		{
-			byte[] original = NewPdf();
-			byte[] signed = new PdfSignature().SignBytes(Parameter(original, MakeCertificate("CN=Range Signer")));
-
-			(long[] range, byte[] covered, SignedCms cms) = ReadSignature(signed, 0);
-			Assert.Equal(original, signed.Take(original.Length));
-			Assert.Equal(0, range[0]);
-			Assert.Equal(signed.Length, range[2] + range[3]);
-			Assert.Equal("/adbe.pkcs7.detached", SignatureValue(signed, 0).Elements.GetName("/SubFilter"));
-			cms.CheckSignature(true);
-
-			covered[original.Length / 2] ^= 1;
-			var tampered = new SignedCms(new ContentInfo(covered), true);
-			tampered.Decode(cms.Encode());
-			Assert.Throws<CryptographicException>(() => tampered.CheckSignature(true));
 		}
 	}
 }

@@ -10,23 +10,6 @@ namespace LordaRen.DocSigner.Tests
 	/// <summary>PKCS#11 token storage (job 14) over the device stand-in; every test takes out the tokens it puts in.</summary>
 	public class TokenStorageTests
 	{
-		private static X509Certificate2 Cert(string cn, X509Certificate2 issuer = null)
-		{
-			using var rsa = RSA.Create(2048);
-			var req = new CertificateRequest("CN=" + cn, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-			var ski = new X509SubjectKeyIdentifierExtension(req.PublicKey, false);
-			req.CertificateExtensions.Add(ski);
-			req.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-			req.CertificateExtensions.Add(issuer == null
-				? X509AuthorityKeyIdentifierExtension.CreateFromSubjectKeyIdentifier(ski)
-				: X509AuthorityKeyIdentifierExtension.CreateFromCertificate(issuer, true, false));
-			var from = DateTimeOffset.UtcNow.AddDays(-1);
-			if (issuer == null)
-				return req.CreateSelfSigned(from, from.AddYears(1));
-			using var signed = req.Create(issuer, from, issuer.NotAfter.AddDays(-1), Guid.NewGuid().ToByteArray());
-			return signed.CopyWithPrivateKey(rsa);
-		}
-
 		private static string Driver(StorageTokenType type) => SignatureTokenStorage.GetDriverName(type);
 
 		private static SignatureTokenStorage Storage(StorageTokenType type, string pin, string serial = "")
@@ -40,7 +23,7 @@ namespace LordaRen.DocSigner.Tests
 		[Fact]
 		public void RegisteredTokenIsListedAndGivesItsCertificateAfterLogin()
 		{
-			var cert = Cert("Token user");
+			var cert = TestCertificates.Make("CN=Token user");
 			TElPKCS11SoftwareDevice.Insert(Driver(StorageTokenType.ProID), "Reader 0", "User token", "SER-100", "1234", cert);
 			try
 			{
@@ -86,7 +69,7 @@ namespace LordaRen.DocSigner.Tests
 		public void NoHandlerOrEmptyPinOpensNoSessionAndWrongPinFails()
 		{
 			string driver = Driver(StorageTokenType.MiniLector);
-			TElPKCS11SoftwareDevice.Insert(driver, "Reader 0", "Pin token", "PIN-1", "0000", Cert("Pin user"));
+			TElPKCS11SoftwareDevice.Insert(driver, "Reader 0", "Pin token", "PIN-1", "0000", TestCertificates.Make("CN=Pin user"));
 			try
 			{
 				foreach (var pin in new[] { null, string.Empty })
@@ -115,7 +98,7 @@ namespace LordaRen.DocSigner.Tests
 			storage.OnTokenRemove += t => { removed = t; listedWhenRemoved = storage.Tokens.Contains(t); };
 			try
 			{
-				TElPKCS11SoftwareDevice.Insert(driver, "Reader 0", "Event token", "EV-1", "4321", Cert("Event user"));
+				TElPKCS11SoftwareDevice.Insert(driver, "Reader 0", "Event token", "EV-1", "4321", TestCertificates.Make("CN=Event user"));
 				Assert.Equal("EV-1", inserted?.TokenSerial);
 				Assert.Same(inserted, Assert.Single(storage.Tokens));
 				Assert.Single(storage.GetCertificates());
@@ -132,9 +115,9 @@ namespace LordaRen.DocSigner.Tests
 		[Fact]
 		public void GetChainsChainsByKeyIdentifiers()
 		{
-			var root = Cert("Root CA");
-			var inter = Cert("Intermediate CA", root);
-			var leaf = Cert("Leaf", inter);
+			var root = TestCertificates.Make("CN=Root CA", null, true);
+			var inter = TestCertificates.Make("CN=Intermediate CA", root, true);
+			var leaf = TestCertificates.Make("CN=Leaf", inter);
 			string driver = Driver(StorageTokenType.ProIDQsealCard);
 			TElPKCS11SoftwareDevice.Insert(driver, "Reader 0", "Chain token", "CH-1", "5555", root, leaf, inter);
 			try

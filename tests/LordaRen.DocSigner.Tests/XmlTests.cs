@@ -12,17 +12,9 @@ namespace LordaRen.DocSigner.Tests
 	/// <summary>Job 12: XML and XAdES signatures through XmlSignature.</summary>
 	public class XmlTests
 	{
-		private static readonly X509Certificate2 Cert = MakeCertificate();
+		private static readonly X509Certificate2 Cert = TestCertificates.Make("CN=Xml Signer, O=Test Org");
 		private static readonly byte[] Doc = Encoding.UTF8.GetBytes(
 			"<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<order xmlns=\"urn:test\">\n  <item id=\"a\">Apple</item>\n  <!-- note -->\n  <item>Pear</item>\n</order>");
-
-		private static X509Certificate2 MakeCertificate()
-		{
-			using RSA key = RSA.Create(2048);
-			var request = new CertificateRequest("CN=Xml Signer, O=Test Org", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-			DateTimeOffset from = DateTimeOffset.UtcNow.AddDays(-1);
-			return request.CreateSelfSigned(from, from.AddYears(1));
-		}
 
 		private static T Parameter<T>(Action<T> set = null) where T : XmlSignatureParameter, new()
 		{

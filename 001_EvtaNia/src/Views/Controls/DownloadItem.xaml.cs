@@ -14,7 +14,7 @@ namespace EvtaNia.Views.Controls
             nameof(Title), typeof(string), typeof(DownloadItem), new FrameworkPropertyMetadata());
 
         public static readonly DependencyProperty StatusProperty = DependencyProperty.Register(
-            nameof(Status), typeof(DownloadItemStatus), typeof(DownloadItem), new FrameworkPropertyMetadata(DownloadItemStatus.Waiting, (d, e) => ((DownloadItem)d).TitleText.Style = ((DownloadItem)d).TitleStyle));
+            nameof(Status), typeof(DownloadItemStatus), typeof(DownloadItem), new FrameworkPropertyMetadata(DownloadItemStatus.Waiting, Status_Changed));
 
         public static readonly DependencyProperty PercentProperty = DependencyProperty.Register(
             nameof(Percent), typeof(int), typeof(DownloadItem), new FrameworkPropertyMetadata());
@@ -82,6 +82,11 @@ namespace EvtaNia.Views.Controls
         #endregion
 
         #region Events
+        private static void Status_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var item = (DownloadItem)d;
+            item.TitleText.Style = item.TitleStyle;
+        }
 
         private void Title_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
