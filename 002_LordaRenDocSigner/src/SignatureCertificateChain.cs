@@ -109,7 +109,7 @@ namespace LordaRen.DocSigner
         public ISignatureCertificate Parent(ISignatureCertificate child)
         {
             int indx = Index(child) + 1;
-            if (indx < liCert.Count) return liCert[indx];
+            if (indx > 0 && indx < liCert.Count) return liCert[indx];
             else return null;
         }
 

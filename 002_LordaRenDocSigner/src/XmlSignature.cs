@@ -238,8 +238,8 @@ namespace LordaRen.DocSigner
             }
         }
         /// <summary>
-        /// Round-trips both documents through the byte merge. Unlike the other XmlDocument
-        /// wrappers, the result is loaded without PreserveWhitespace.
+        /// Round-trips both documents through the byte merge. Like the other XmlDocument
+        /// wrappers, the result is loaded with PreserveWhitespace.
         /// </summary>
         protected virtual XmlDocument IntMergeDetachedSignaturesXml(XmlDocument firstSignature, XmlDocument secondSignature)
         {
@@ -251,6 +251,7 @@ namespace LordaRen.DocSigner
                 using (var streamSignatures = new MemoryStream(MergeDetachedSignaturesBytes(streamFirststSignature.ToArray(), streamSecondSignature.ToArray())))
                 {
                     XmlDocument doc = new XmlDocument();
+                    doc.PreserveWhitespace = true;
                     doc.Load(streamSignatures);
                     return doc;
                 }

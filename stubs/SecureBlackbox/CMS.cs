@@ -212,7 +212,7 @@ namespace SBCMS
 			}
 		}
 
-		private static int ToCode(string oid)
+		internal static int ToCode(string oid)
 		{
 			foreach (int code in HashCodeList)
 				if (CryptoConfig.MapNameToOID(SBUtils.HashCodes.ToName(code).Name) == oid)
@@ -236,8 +236,8 @@ namespace SBCMS
 		/// <summary>
 		/// Reads a CMS SignedData message; detachedStream, when given, holds its content (count bytes at offset).
 		/// Input that is not a SignedData message throws EElCMSError. Each signer whose certificate is in the
-		/// message is verified against the content; a mismatch (e.g. a detached message without its content)
-		/// throws CryptographicException.
+		/// message is verified against the content, and for the others the signed content digest; a mismatch
+		/// (e.g. a detached message without its content) throws CryptographicException.
 		/// </summary>
 		public void Open(Stream stream, Stream detachedStream, long detachedOffset, long detachedCount)
 		{
@@ -266,6 +266,8 @@ namespace SBCMS
 			foreach (SignerInfo info in cms.SignerInfos)
 				if (info.Certificate != null)
 					info.CheckSignature(true);
+				else
+					CheckMessageDigest(info, cms.ContentInfo.Content);
 			_cms = cms;
 			_content = cms.ContentInfo.Content;
 			Detached = cms.Detached;
@@ -273,6 +275,19 @@ namespace SBCMS
 			for (int i = 0; i < cms.SignerInfos.Count; i++)
 				_signatures.Add(new TElCMSSignature(this, i));
 			Changed();
+		}
+
+		/// <summary>Without the signer's certificate the signature value can't be checked, but its signed messageDigest can.</summary>
+		private static void CheckMessageDigest(SignerInfo info, byte[] content)
+		{
+			foreach (CryptographicAttributeObject attribute in info.SignedAttributes)
+				if (attribute.Oid.Value == "1.2.840.113549.1.9.4")
+					using (IncrementalHash hash = IncrementalHash.CreateHash(SBUtils.HashCodes.ToName(TElCMSSignature.ToCode(info.DigestAlgorithm.Value))))
+					{
+						hash.AppendData(content);
+						if (!((Pkcs9MessageDigest)attribute.Values[0]).MessageDigest.AsSpan().SequenceEqual(hash.GetHashAndReset()))
+							throw new CryptographicException("The content does not match the signed message digest.");
+					}
 		}
 
 		public void CreateNew(byte[] content, int startIndex, int count)

@@ -6,7 +6,8 @@
 // - OpenDocument: META-INF/documentsignatures.xml (and its entry in META-INF/manifest.xml); part URIs as in the ZIP.
 // - OOXML and XPS (OPC): the origin part _xmlsignatures/origin.sigs with the package relationship to it, its
 //   relationship to the signature part _xmlsignatures/sigN.xml, and both content types; part URIs "/name".
-// - Binary (compound file): the root stream "_signatures"; URIs "/storage/stream" with each name escaped.
+// - Binary (compound file): the root stream "_signatures", a Signatures element holding every signer's Signature;
+//   URIs "/storage/stream" with each name escaped.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -241,7 +242,7 @@ namespace SBOffice
 		#endregion
 
 		#region Compound files
-		/// <summary>Binary documents: the "_signatures" root stream holds a signature over every other stream.</summary>
+		/// <summary>Binary documents: the "_signatures" root stream holds the signatures, each over every other stream.</summary>
 		internal static void SignBinary(TElOfficeDocument document, TElX509Certificate certificate)
 		{
 			using (RootStorage root = RootStorage.Open(document.CompoundFile, StorageModeFlags.LeaveOpen))
@@ -249,11 +250,19 @@ namespace SBOffice
 				var streams = new List<KeyValuePair<string, byte[]>>();
 				CollectStreams(root, string.Empty, streams);
 				XmlElement signature = BuildSignature(streams, certificate);
-				var xml = new XmlDocument { PreserveWhitespace = true };
-				xml.AppendChild(xml.ImportNode(signature, true));
-				byte[] data = SaveXml(xml);
+				XmlDocument xml = NewXml("Signatures", string.Empty);
 				if (root.ContainsEntry(BinarySignatureStream))
+				{
+					using (CfbStream stream = root.OpenStream(BinarySignatureStream))
+					{
+						var bytes = new MemoryStream();
+						stream.CopyTo(bytes);
+						xml = LoadXml(bytes.ToArray());
+					}
 					root.Delete(BinarySignatureStream);
+				}
+				xml.DocumentElement.AppendChild(xml.ImportNode(signature, true));
+				byte[] data = SaveXml(xml);
 				using (CfbStream stream = root.CreateStream(BinarySignatureStream))
 					stream.Write(data, 0, data.Length);
 				root.Flush(false);

@@ -119,6 +119,8 @@ namespace LordaRen.DocSigner.Tests
 			var alone = new SignatureStorage();
 			alone.AddCertificate(new SignatureCertificate { X509Certificate = Child });
 			Assert.False(alone.GetChains().Single().IsComplete);
+			// A certificate not in the chain has no parent there.
+			Assert.Null(alone.GetChains().Single().Parent(new SignatureCertificate { X509Certificate = Root }));
 		}
 
 		[Fact]

@@ -93,6 +93,22 @@ namespace LordaRen.DocSigner.Tests
 		}
 
 		[Fact]
+		public void Validate_SignerCertificateNotInMessage_RefusesChangedContent()
+		{
+			var cms = new SignedCms(new ContentInfo(Content));
+			var signer = new CmsSigner(TestCertificates.Make("CN=No Certificates")) { IncludeOption = X509IncludeOption.None };
+			signer.SignedAttributes.Add(new Pkcs9SigningTime());	// with signed attributes, as openssl cms -sign -nocerts makes it
+			cms.ComputeSignature(signer);
+			byte[] message = cms.Encode();
+			byte[] changed = Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(message).Replace("to sign", "to sigN"));
+
+			Assert.ThrowsAny<CryptographicException>(() => Validate(changed));
+			Assert.Equal(Content, Validate(message).Content);
+			byte[] twice = new CmsSignature().SignBytes(SignParameter(TestCertificates.Make("CN=Second"), message));
+			Assert.Equal(2, Validate(twice).Signers.Count());
+		}
+
+		[Fact]
 		public void Validate_InputNotCms_ThrowsArgumentException()
 		{
 			Assert.Throws<ArgumentException>(() => Validate(Content));

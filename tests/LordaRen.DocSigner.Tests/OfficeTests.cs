@@ -30,20 +30,8 @@ namespace LordaRen.DocSigner.Tests
 
 			Dictionary<string, byte[]> after = Parts(new OfficeSignature().SignBytes(Parameter(Build(format))));
 
-			var xml = new XmlDocument { PreserveWhitespace = true };
-			xml.Load(new MemoryStream(after[signaturePart]));
-			var signature = (XmlElement)xml.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0];
-			var signedXml = new SignedXml(xml);
-			signedXml.LoadXml(signature);
-			Assert.True(signedXml.CheckSignature(Cert, true));
-			// The signed Manifest holds each part's digest; every part of the document but the bookkeeping is in it.
-			var covered = new HashSet<string>();
-			foreach (XmlElement reference in signature.GetElementsByTagName("Reference", SignedXml.XmlDsigNamespaceUrl).Cast<XmlElement>().Skip(1))
-			{
-				string uri = reference.GetAttribute("URI"), name = after.ContainsKey(uri) ? uri : uri.TrimStart('/');
-				Assert.Equal(Convert.ToBase64String(SHA256.HashData(after[name])), reference["DigestValue", SignedXml.XmlDsigNamespaceUrl].InnerText);
-				covered.Add(name);
-			}
+			HashSet<string> covered = Verify(Signatures(after[signaturePart])[0], Cert, after);
+			// Every part of the document but the bookkeeping is in the signed Manifest.
 			Assert.Superset(before.Keys.Except(new[] { "mimetype", "[Content_Types].xml" }).ToHashSet(), covered);
 			foreach (var part in before.Where(p => !new[] { "[Content_Types].xml", "_rels/.rels", "META-INF/manifest.xml" }.Contains(p.Key)))
 				Assert.Equal(part.Value, after[part.Key]);
@@ -56,6 +44,43 @@ namespace LordaRen.DocSigner.Tests
 
 			var e = Assert.Throws<ArgumentException>(() => new OfficeSignature().SignBytes(Parameter(bytes)));
 			Assert.Equal("Can not sign this document", e.Message);
+		}
+
+		[Fact]
+		public void SignBytes_SignedBinaryDocumentAgain_KeepsTheEarlierSignature()
+		{
+			X509Certificate2 second = TestCertificates.Make("CN=Second Office Signer");
+			SignatureParameter parameter = Parameter(new OfficeSignature().SignBytes(Parameter(Build("doc"))));
+			parameter.UserCertificate = new SignatureCertificate { X509Certificate = second };
+			Dictionary<string, byte[]> after = Parts(new OfficeSignature().SignBytes(parameter));
+
+			XmlElement[] signatures = Signatures(after["/_signatures"]);
+			Assert.Equal(2, signatures.Length);
+			Verify(signatures[0], Cert, after);
+			Verify(signatures[1], second, after);
+		}
+
+		private static XmlElement[] Signatures(byte[] part)
+		{
+			var xml = new XmlDocument { PreserveWhitespace = true };
+			xml.Load(new MemoryStream(part));
+			return xml.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).Cast<XmlElement>().ToArray();
+		}
+
+		/// <summary>Checks the signature with cert; its signed Manifest holds each part's digest. Returns the parts it covers.</summary>
+		private static HashSet<string> Verify(XmlElement signature, X509Certificate2 cert, Dictionary<string, byte[]> parts)
+		{
+			var signedXml = new SignedXml(signature.OwnerDocument);
+			signedXml.LoadXml(signature);
+			Assert.True(signedXml.CheckSignature(cert, true));
+			var covered = new HashSet<string>();
+			foreach (XmlElement reference in signature.GetElementsByTagName("Reference", SignedXml.XmlDsigNamespaceUrl).Cast<XmlElement>().Skip(1))
+			{
+				string uri = reference.GetAttribute("URI"), name = parts.ContainsKey(uri) ? uri : uri.TrimStart('/');
+				Assert.Equal(Convert.ToBase64String(SHA256.HashData(parts[name])), reference["DigestValue", SignedXml.XmlDsigNamespaceUrl].InnerText);
+				covered.Add(name);
+			}
+			return covered;
 		}
 
 		private static SignatureParameter Parameter(byte[] document)

@@ -113,6 +113,8 @@ namespace LordaRen.DocSigner.Tests
 			IXmlSignatureInfo info = Validate(merged, Doc);
 			Assert.Equal(2, info.Signers.Count());
 			Assert.False(info.ValidationResult.HasError);
+			XmlDocument mergedXml = signature.MergeDetachedSignaturesXml(Load(first), Load(second));
+			Assert.False(Validate(Encoding.UTF8.GetBytes(mergedXml.OuterXml), Doc).ValidationResult.HasError);
 			// Input without a signature is refused.
 			Assert.Throws<XmlException>(() => signature.MergeDetachedSignaturesBytes(first, Doc));
 		}
