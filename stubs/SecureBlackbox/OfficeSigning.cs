@@ -56,11 +56,7 @@ namespace SBOffice
 			using (var zip = new ZipArchive(new MemoryStream(data, false), ZipArchiveMode.Read))
 				foreach (ZipArchiveEntry entry in zip.Entries)
 					using (Stream s = entry.Open())
-					{
-						var bytes = new MemoryStream();
-						s.CopyTo(bytes);
-						parts.Add(new OfficePart { Name = entry.FullName, Data = bytes.ToArray(), Time = entry.LastWriteTime });
-					}
+						parts.Add(new OfficePart { Name = entry.FullName, Data = ReadAll(s), Time = entry.LastWriteTime });
 			return parts;
 		}
 
@@ -254,11 +250,7 @@ namespace SBOffice
 				if (root.ContainsEntry(BinarySignatureStream))
 				{
 					using (CfbStream stream = root.OpenStream(BinarySignatureStream))
-					{
-						var bytes = new MemoryStream();
-						stream.CopyTo(bytes);
-						xml = LoadXml(bytes.ToArray());
-					}
+						xml = LoadXml(ReadAll(stream));
 					root.Delete(BinarySignatureStream);
 				}
 				xml.DocumentElement.AppendChild(xml.ImportNode(signature, true));
@@ -280,11 +272,7 @@ namespace SBOffice
 					CollectStreams(storage.OpenStorage(entry.Name), uri, streams);
 				else if (!(path.Length == 0 && entry.Name == BinarySignatureStream))
 					using (CfbStream stream = storage.OpenStream(entry.Name))
-					{
-						var bytes = new MemoryStream();
-						stream.CopyTo(bytes);
-						streams.Add(new KeyValuePair<string, byte[]>(uri, bytes.ToArray()));
-					}
+						streams.Add(new KeyValuePair<string, byte[]>(uri, ReadAll(stream)));
 			}
 		}
 		#endregion
@@ -364,6 +352,13 @@ namespace SBOffice
 			using (XmlReader reader = XmlReader.Create(new MemoryStream(data, false), settings))
 				xml.Load(reader);
 			return xml;
+		}
+
+		private static byte[] ReadAll(Stream stream)
+		{
+			var bytes = new MemoryStream();
+			stream.CopyTo(bytes);
+			return bytes.ToArray();
 		}
 
 		private static byte[] SaveXml(XmlDocument xml)
