@@ -51,8 +51,7 @@ namespace LordaRen.DocSigner
             set
             {
                 _inputXml = value;
-                // The value must not be null, because the change handler saves the document to
-                // bytes at once.
+                // The change handler saves the document to bytes at once; null clears them.
                 ChangeInputXml();
             }
         }
@@ -169,9 +168,9 @@ namespace LordaRen.DocSigner
             {
                 // With PreserveWhitespace off, XmlDocument.Save indents its output. The saved
                 // bytes would then differ from the source, and digests over them would not match.
-                _inputDetachedXml.PreserveWhitespace = true;
-                _inputDetachedXml.Save(ms);
-                _inputDetachedBytes = ms.ToArray();
+                if (_inputDetachedXml != null) _inputDetachedXml.PreserveWhitespace = true;
+                _inputDetachedXml?.Save(ms);
+                _inputDetachedBytes = _inputDetachedXml == null ? null : ms.ToArray();
             }
             // The setter already raises "SignatureType", so the event below fires a second time.
             SignatureType = XmlSignatureType.Detached;
@@ -191,9 +190,9 @@ namespace LordaRen.DocSigner
             _inputPath = string.Empty;
             using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
             {
-                _inputXml.PreserveWhitespace = true;
-                _inputXml.Save(ms);
-                _inputBytes = ms.ToArray();
+                if (_inputXml != null) _inputXml.PreserveWhitespace = true;
+                _inputXml?.Save(ms);
+                _inputBytes = _inputXml == null ? null : ms.ToArray();
             }
             OnPropertyChanged("InputPath");
             OnPropertyChanged("InputBytes");

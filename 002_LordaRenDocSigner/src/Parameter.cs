@@ -148,11 +148,12 @@ namespace LordaRen.DocSigner
 		/// </summary>
 		protected virtual void IntChangeInputDetachedPath()
 		{
-			// A non-empty detached path turns IsDetached on. Clearing the path never turns it off.
+			// A non-empty detached path turns IsDetached on. Clearing the path never turns it off,
+			// but clears the detached bytes.
 			if (!string.IsNullOrEmpty(_inputDetachedPath) && !IsDetached)
 				IsDetached = true;
 
-			_inputDetachedBytes = File.ReadAllBytes(_inputDetachedPath);
+			_inputDetachedBytes = string.IsNullOrEmpty(_inputDetachedPath) ? null : File.ReadAllBytes(_inputDetachedPath);
 			OnPropertyChanged("InputDetachedBytes");
 			OnPropertyChanged("InputDetachedPath");
 
@@ -178,8 +179,9 @@ namespace LordaRen.DocSigner
 		/// </summary>
 		protected virtual void IntChangeInputPath()
 		{
-			// The file is read once, at set time. Later changes to the file are not seen.
-			_inputBytes = File.ReadAllBytes(_inputPath);
+			// The file is read once, at set time. Later changes to the file are not seen. Clearing
+			// the path clears the bytes.
+			_inputBytes = string.IsNullOrEmpty(_inputPath) ? null : File.ReadAllBytes(_inputPath);
 			OnPropertyChanged("InputBytes");
 			OnPropertyChanged("InputPath");
 		}

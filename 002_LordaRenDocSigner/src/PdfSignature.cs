@@ -257,7 +257,7 @@ namespace LordaRen.DocSigner
                     for (int i = 0; i < pdfDoc.SignatureCount; i++)
                     {
                         TElPDFSignature signature = pdfDoc.get_Signatures(i);
-                        signature.Validate();
+                        bool valid = signature.Validate();
 
                         PdfSignatureSigner signer = new PdfSignatureSigner();
                         signer.SigningTime = signature.SigningTime;
@@ -275,12 +275,13 @@ namespace LordaRen.DocSigner
                             SignatureCertificate certificate = new SignatureCertificate();
                             // The signer certificate is filled in only when exactly one
                             // certificate ID is present.
-                            if (handler.CertIDCount == 1)
+                            if (handler != null && handler.CertIDCount == 1)
                             {
                                 certificate.Certificate = handler.Certificates.get_Certificates(0);
                                 signer.Certificate = certificate;
                             }
                         }
+                        if (!valid) signatureInfo.ValidationResult.AddError("PdfSignatureCorrupted", "PDF signature is corrupted or the signed content was changed.", signer);
                         signatureInfo.AddSigner(signer);
                     }
                 }

@@ -196,10 +196,10 @@ namespace LordaRen.DocSigner
 		#endregion
 
 		/// <summary>
-		/// Adds the '.dll' suffix to the specified file name, if absent, and returns the full path to this file if found, or returns the original file name otherwise.
+		/// Adds the '.dll' suffix to the specified file name, if absent, and returns the full path to this file in the application folders.
 		/// </summary>
 		/// <param name="assemblyName">The specified file name</param>
-		/// <returns>The full path to the assembly or the original file name</returns>
+		/// <returns>The full path to the assembly</returns>
 		private static string GetFullAssemblyFileName(string assemblyName)
 		{
 			// The suffix check is case-sensitive, so a name ending in ".DLL" gets a second suffix.
@@ -208,16 +208,18 @@ namespace LordaRen.DocSigner
 			if (!assemblyName.EndsWith(".dll"))
 				assemblyName += ".dll";
 
-			// Lookup order is the name as given (relative to the current directory), then the
-			// application base directory, then its bin subfolder. If none exists, the bare name is
-			// returned and LoadFrom resolves it against the current directory.
-			if (!File.Exists(assemblyName))
+			// Lookup order is the application base directory, then its bin subfolder. The current
+			// directory is never searched, so a file of the same name there is not loaded. If
+			// neither exists, the path in the base directory is returned and LoadFrom fails on it.
+			if (!Path.IsPathRooted(assemblyName))
 			{
 				if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, assemblyName)))
         	assemblyName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, assemblyName);
 				else
 				if (File.Exists(Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin"), assemblyName)))
         	assemblyName = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin"), assemblyName);
+				else
+					assemblyName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, assemblyName);
 			}
 
 			return assemblyName;

@@ -25,6 +25,11 @@ namespace LordaRen.DocSigner
 		/// </summary>
 		public ICollection<ISignatureTokenSlot> Tokens { get; set; }
 
+		/// <summary>
+		/// Guards Tokens between the caller's thread and the monitoring thread.
+		/// </summary>
+		private readonly object _tokensLock = new object();
+
 		private TElPKCS11SessionInfo Session { get; set; }
 
 		private List<TElPKCS11SessionInfo> Sessions { get; set; }
@@ -46,8 +51,9 @@ namespace LordaRen.DocSigner
 		{
 			// Sessions of every known slot are closed before the storage itself is closed. Storage
 			// is set to null here so the base dispose does not dispose it again.
-			foreach (SignatureTokenSlot item in Tokens)
-				((TElPKCS11CertStorage)Storage).CloseAllSessions(item.Slot);
+			lock (_tokensLock)
+				foreach (SignatureTokenSlot item in Tokens)
+					((TElPKCS11CertStorage)Storage).CloseAllSessions(item.Slot);
 
 			((TElPKCS11CertStorage)Storage).Close();
 
@@ -123,15 +129,21 @@ namespace LordaRen.DocSigner
 		{
 			// The slot must already be in Tokens, matched by label and serial. Otherwise tkn is
 			// null and the next line throws.
-			SignatureTokenSlot tkn = Tokens.
+			SignatureTokenSlot tkn;
+			lock (_tokensLock)
+				tkn = Tokens.
 							FirstOrDefault(t => t.TokenName == slot.TokenName &&
 									t.TokenSerial == slot.TokenSerial) as SignatureTokenSlot;
 			var session = ((TElPKCS11CertStorage)Storage).OpenSession((int)tkn.Slot.SlotID, true);
 
-			// Login is skipped when the slot is already logged in.
+			// Login is skipped when the slot is already logged in. A failed login closes the new
+			// session.
 			if (!tkn.Slot.LoggedIn)
-				session.Login(1, password);
+				Login(session, password);
 
+			// The earlier session is closed once the new one holds the login.
+			if (tkn.Session != null)
+				((TElPKCS11CertStorage)Storage).Module.CloseSession(tkn.Session);
 			tkn.Session = session;
 			slot = tkn;
 
@@ -142,7 +154,9 @@ namespace LordaRen.DocSigner
 		public string DeInitializeTokens()
 		{
 			// Only tokens that hold a session are closed.
-			var items = Tokens.Cast<SignatureTokenSlot>().Where(t => t.Session != null);
+			List<SignatureTokenSlot> items;
+			lock (_tokensLock)
+				items = Tokens.Cast<SignatureTokenSlot>().Where(t => t.Session != null).ToList();
 			foreach (var item in items)
 				((TElPKCS11CertStorage)Storage).Module.CloseSession(item.Session);
 
@@ -205,7 +219,7 @@ namespace LordaRen.DocSigner
 				if (needPassword && pinNeeded && !string.IsNullOrEmpty(password))
 				{
 					session = ((TElPKCS11CertStorage)Storage).OpenSession((int)slot.SlotID, true);
-					session.Login(1, password);
+					Login(session, password);
 				}
 
 				// Cleared so the next slot in a loop asks again instead of reusing this PIN.
@@ -238,14 +252,15 @@ namespace LordaRen.DocSigner
 			string password = string.Empty;
 			ISignatureTokenSlot item = null;
 
-			foreach (SignatureTokenSlot slot in Tokens)
-			{
-				if (slot.Slot != null && Slot.Equals(slot.Slot))
+			lock (_tokensLock)
+				foreach (SignatureTokenSlot slot in Tokens)
 				{
-					item = slot;
-					break;
+					if (slot.Slot != null && Slot.Equals(slot.Slot))
+					{
+						item = slot;
+						break;
+					}
 				}
-			}
 
 			SlotEvent ev = null;
 
@@ -256,7 +271,8 @@ namespace LordaRen.DocSigner
 				ev = OnTokenInsert;
 
 				item = CreateTokenSlot(Slot, ref password, true);
-				Tokens.Add(item);
+				lock (_tokensLock)
+					Tokens.Add(item);
 
 				if (ev != null)
 					ev(item);
@@ -271,7 +287,26 @@ namespace LordaRen.DocSigner
 					ev(item);
 
 				item.Logout();
-				Tokens.Remove(item);
+				((TElPKCS11CertStorage)Storage).CloseAllSessions(((SignatureTokenSlot)item).Slot);
+				lock (_tokensLock)
+					Tokens.Remove(item);
+			}
+		}
+
+		/// <summary>
+		/// Logs the user in on the session; a failed login closes the session before the error
+		/// goes on.
+		/// </summary>
+		private void Login(TElPKCS11SessionInfo session, string password)
+		{
+			try
+			{
+				session.Login(1, password);
+			}
+			catch
+			{
+				((TElPKCS11CertStorage)Storage).Module.CloseSession(session);
+				throw;
 			}
 		}
 
@@ -311,8 +346,18 @@ namespace LordaRen.DocSigner
 			var items = new List<ISignatureTokenSlot>();
 			// Aladdin, AladdinCA and unlisted types share one driver, so the same token can appear
 			// more than once in the result.
+			// A type whose driver is missing or fails lists no tokens; the other types are still
+			// listed.
 			foreach (StorageTokenType tokenType in Enum.GetValues(typeof(StorageTokenType)))
-				items.AddRange(GetAllTokens(tokenType));
+			{
+				try
+				{
+					items.AddRange(GetAllTokens(tokenType));
+				}
+				catch (Exception)
+				{
+				}
+			}
 
 			return items;
 		}
@@ -324,34 +369,39 @@ namespace LordaRen.DocSigner
 
 			// Each call opens its own storage, so this static method needs no instance.
 			var pkcs11 = new TElPKCS11CertStorage();
-			pkcs11.DLLName = GetDriverName(tokenType);
-			pkcs11.Open();
-
-			for (int i = 0; i < pkcs11.Module.SlotCount; i++)
+			try
 			{
-				TElPKCS11SlotInfo slot = pkcs11.Module.get_Slot(i);
-				if (!slot.TokenPresent)
-					continue;
+				pkcs11.DLLName = GetDriverName(tokenType);
+				pkcs11.Open();
 
-				TElPKCS11SessionInfo session = null;
-				if (slot.LoggedIn)
-					session = pkcs11.Module.get_Session((int)slot.SlotID);
-
-				SignatureTokenSlot item = new SignatureTokenSlot
+				for (int i = 0; i < pkcs11.Module.SlotCount; i++)
 				{
-					TokenName = slot.TokenLabel,
-					TokenSerial = slot.TokenSerial,
-					Slot = slot,
-					Session = session
-				};
-				tokens.Add(item);
-			}
+					TElPKCS11SlotInfo slot = pkcs11.Module.get_Slot(i);
+					if (!slot.TokenPresent)
+						continue;
 
-			// finally, close the PKCS #11 session
-			pkcs11.Close();
-			// Slot and Session of the returned items come from this storage, which is closed and
-			// disposed before returning.
-			pkcs11.Dispose();
+					TElPKCS11SessionInfo session = null;
+					if (slot.LoggedIn)
+						session = pkcs11.Module.get_Session((int)slot.SlotID);
+
+					SignatureTokenSlot item = new SignatureTokenSlot
+					{
+						TokenName = slot.TokenLabel,
+						TokenSerial = slot.TokenSerial,
+						Slot = slot,
+						Session = session
+					};
+					tokens.Add(item);
+				}
+			}
+			finally
+			{
+				// finally, close the PKCS #11 session
+				pkcs11.Close();
+				// Slot and Session of the returned items come from this storage, which is closed and
+				// disposed before returning.
+				pkcs11.Dispose();
+			}
 
 			return tokens;
 		}

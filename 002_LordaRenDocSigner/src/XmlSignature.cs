@@ -262,7 +262,8 @@ namespace LordaRen.DocSigner
         {
             var param = parameter as IXmlValidateParameter;
             var signInfo = this.InternalValidateManipulate(param, SignatureAction.AddTimeStamp);
-            this.SaveDocument(param, signInfo.Document);
+            using (signInfo.Document)
+                this.SaveDocument(param, signInfo.Document);
         }
 
         /// <summary>
@@ -304,7 +305,9 @@ namespace LordaRen.DocSigner
         protected override ISignatureInfo IntValidateDocument(IValidateParameter parameter)
         {
             var param = parameter as IXmlValidateParameter;
-            return this.InternalValidateManipulate(param , SignatureAction.Validate);
+            var signInfo = this.InternalValidateManipulate(param , SignatureAction.Validate);
+            signInfo.Document.Dispose();
+            return signInfo;
         }
         /// <summary>
         /// Verify document
@@ -717,7 +720,7 @@ namespace LordaRen.DocSigner
                 }
                 catch (Exception)
                 {
-                    return null;
+                    throw;
                 }
             }
         }
@@ -814,7 +817,9 @@ namespace LordaRen.DocSigner
                 ResultText = "Validace nejsou dosud kompletní"
             });
             bool isDetached = parameter.SignatureType == XmlSignatureType.Detached;
-            using (var document = this.GetDocument(parameter, parameter.InputBytes))
+            // The caller saves or disposes the document returned in signInfo.Document.
+            var document = this.GetDocument(parameter, parameter.InputBytes);
+            try
             {
                 if (isDetached) elXml = this.GetDocument(parameter,parameter.InputDetachedBytes);
                 TElXMLNamespaceMap nspMgr = new TElXMLNamespaceMap();
@@ -841,7 +846,16 @@ namespace LordaRen.DocSigner
                 }
                 signInfo.Document = document;
             }
-            signInfo.IsValidated = !parameter.CanValidate;
+            catch
+            {
+                document.Dispose();
+                throw;
+            }
+            finally
+            {
+                if (elXml != null) elXml.Dispose();
+            }
+            signInfo.IsValidated = parameter.CanValidate;
             return signInfo;
         }
 

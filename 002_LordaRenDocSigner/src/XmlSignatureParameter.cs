@@ -94,7 +94,7 @@ namespace LordaRen.DocSigner
 			get { return _inputXml; }
 			set
 			{
-				// Assign a non-null document, because IntChangeInputXml calls Save on it.
+				// Null clears the input bytes as well.
 				_inputXml = value;
 				ChangeInputXml();
 			}
@@ -259,10 +259,10 @@ namespace LordaRen.DocSigner
 			{
 				// XmlDocument.Save follows the document's own declaration, so CharsetEncoding does
 				// not affect these bytes.
-				_inputXml.Save(ms);
+				_inputXml?.Save(ms);
 				// The fields are written directly. Going through the setters would run the
 				// overrides below, which set _inputXml to null.
-				_inputBytes = ms.ToArray();
+				_inputBytes = _inputXml == null ? null : ms.ToArray();
 			}
 
 			OnPropertyChanged("InputPath");
@@ -306,6 +306,7 @@ namespace LordaRen.DocSigner
 			OnPropertyChanged("CharsetEncoding");
 			OnPropertyChanged("XPaths");
 			OnPropertyChanged("DTDs");
+			OnPropertyChanged("XmlPrefix");
 		}
 
 		/// <summary>

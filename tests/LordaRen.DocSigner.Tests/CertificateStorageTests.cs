@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -148,6 +149,12 @@ namespace LordaRen.DocSigner.Tests
 			var xades = new XAdESSignatureParameter { SignatureUsage = XmlSignatureUsage.XAdES };
 			Assert.DoesNotContain(xades.Validate(), e => e.ResultCode == "WrongXadesUsage");
 			Assert.False(new ValidateParameter { InputBytes = new byte[1] }.Validate().HasError);
+			// Clearing a detached path or an input document clears its bytes.
+			var cleared = new XmlSignatureParameter { InputBytes = new byte[1], InputDetachedBytes = new byte[1] };
+			cleared.InputDetachedPath = null;
+			cleared.InputXml = null;
+			Assert.Null(cleared.InputDetachedBytes);
+			Assert.Contains(cleared.Validate(), e => e.ResultCode == "InputDataIsNull");
 		}
 
 		[Fact]
@@ -167,6 +174,9 @@ namespace LordaRen.DocSigner.Tests
 			Assert.IsType<SignatureWindowsStorage>(SignatureAssemblyManager.NewSignatureWindowsStorage());
 			Assert.IsType<SignatureValidationResult>(SignatureAssemblyManager.NewSignatureValidationResult());
 			Assert.IsType<XAdESSignatureParameter>(SignatureAssemblyManager.NewXAdESSignatureParameter());
+			// The library file is taken from the application folder, not from the current directory.
+			var fileName = typeof(SignatureAssemblyManager).GetMethod("GetFullAssemblyFileName", BindingFlags.NonPublic | BindingFlags.Static);
+			Assert.Equal(Path.Combine(AppContext.BaseDirectory, "LordaRen.DocSigner.dll"), fileName.Invoke(null, new object[] { "LordaRen.DocSigner" }));
 		}
 	}
 }

@@ -107,6 +107,14 @@ namespace LordaRen.DocSigner.Tests
 				Assert.Equal("Jan Novák", signer.AuthorName);
 				Assert.Equal(certificate.SerialNumber, signer.SerialNumber);
 				Assert.InRange(signer.SigningTime, DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow.AddMinutes(1));
+
+				// A change to the signed bytes (here the header's comment line) makes the signature invalid.
+				byte[] signed = File.ReadAllBytes(output);
+				Assert.Equal(SignatureValidationState.Ok, new PdfSignature().Validate(new PdfValidateParameter { InputBytes = signed }).ValidationState);
+				signed[10] ^= 1;
+				ISignatureInfo tampered = new PdfSignature().Validate(new PdfValidateParameter { InputBytes = signed });
+				Assert.Equal(SignatureValidationState.Error, tampered.ValidationState);
+				Assert.Same(Assert.Single(tampered.Signers), Assert.Single(tampered.ValidationResult).Signer);
 			}
 			finally
 			{

@@ -47,6 +47,7 @@ namespace LordaRen.DocSigner.Tests
 			Assert.False(info.ValidationResult.HasError, string.Join("; ", info.ValidationResult.Select(r => r.ResultCode)));
 			Assert.Contains(info.ValidationResult, r => r.ResultCode == "XmlSignatureOk");
 			Assert.True(info.IsReferencesValid);
+			Assert.True(info.IsValidated);
 			Assert.Equal(Cert.Thumbprint, Assert.Single(info.Signers).X509Certificate.Thumbprint);
 		}
 
@@ -93,6 +94,9 @@ namespace LordaRen.DocSigner.Tests
 
 			byte[] removed = signature.RemoveSignaturesBytes(new XmlSignatureParameter { InputBytes = signed });
 			Assert.Equal(Load(Doc).DocumentElement.OuterXml, Load(removed).DocumentElement.OuterXml);
+			// A signature that cannot be read is an error, not an empty result.
+			byte[] broken = Encoding.UTF8.GetBytes("<order><Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\"/></order>");
+			Assert.Throws<XmlException>(() => signature.RemoveSignaturesBytes(new XmlSignatureParameter { InputBytes = broken }));
 		}
 
 		[Fact]
