@@ -60,6 +60,7 @@ namespace CefSharp
     public class DownloadItem
     {
         public int Id { get; set; }
+        public string Url { get; set; }
         public string SuggestedFileName { get; set; }
         public string FullPath { get; set; }
         public int PercentComplete { get; set; }

@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -57,6 +58,16 @@ namespace EvtaNia.Tests
 			Assert.True(domain.DoNotStore);
 			Assert.Equal("u:p", string.Join(",", domain.Credentials.Select(c => $"{c.UserName}:{c.Password}")));
 			Assert.Null(Settings.GetStoredDomain("other.test"));
+
+			// A failing database action leaves the global exception handler enabled again.
+			var storage = typeof(SettingsDbProvider).Assembly.GetType("EvtaNia.Shared.DbStorage");
+			foreach (var use in storage.GetMethods().Where(m => m.Name == "Use"))
+			{
+				Assert.Throws<TargetInvocationException>(() => use.IsGenericMethod
+					? use.MakeGenericMethod(typeof(int)).Invoke(null, new object[] { (Func<LiteDB.LiteDatabase, int>)(db => throw new IOException()) })
+					: use.Invoke(null, new object[] { (Action<LiteDB.LiteDatabase>)(db => throw new IOException()) }));
+				Assert.False(GlobalExceptionHandler.Disabled);
+			}
 		}
 
 		[Fact]
@@ -68,7 +79,11 @@ namespace EvtaNia.Tests
 			Assert.Null(closed());
 			Assert.NotNull(vm.GetErrors(nameof(vm.Name)));
 
+			var changed = new List<string>();
+			vm.ErrorsChanged += (s, e) => changed.Add(e.PropertyName);
 			vm.Name = "Example";
+			Assert.Null(vm.GetErrors(nameof(vm.Name)));
+			Assert.Contains(nameof(vm.Name), changed);
 			vm.AcceptCommand.Execute(null);
 			Assert.True(closed());
 			Assert.Equal("http://example.com", vm.Storage.Url);
@@ -101,6 +116,11 @@ namespace EvtaNia.Tests
 			domain = Settings.GetStoredDomain("save.test");
 			Assert.True(domain.DoNotStore);
 			Assert.Empty(domain.Credentials);
+
+			// "Never" also works for a stored domain that has no credential list.
+			Settings.SetStoredDomain(new StoredDomainModel { Url = "never.test" });
+			new CredentialsSaveViewModel(new CredentialsSaveStorage { Url = "https://never.test/", UserName = "u" }).NeverCommand.Execute(null);
+			Assert.True(Settings.GetStoredDomain("never.test").DoNotStore);
 		}
 
 		[Fact]
@@ -278,6 +298,35 @@ namespace EvtaNia.Tests
 			{
 				Directory.Delete(folder, true);
 			}
+		}
+
+		[Fact]
+		public void BrowserDownloadHandler_SavesInstallerToTempOnlyFromTheApplication()
+		{
+			var handler = new BrowserDownloadHandler();
+			Settings.CurrentBookmark = Bookmark("App", "https://app.test/lims");
+			try
+			{
+				foreach (var (url, path) in new[] { ("https://app.test/setup", Path.Combine(Path.GetTempPath(), AppConstants.InstallerFileName)), ("https://other.test/setup", AppConstants.InstallerFileName) })
+				{
+					var callback = new DownloadCallback();
+					handler.OnBeforeDownload(null, null, new DownloadItem { Url = url, SuggestedFileName = AppConstants.InstallerFileName }, callback);
+					Assert.Equal((path, path == AppConstants.InstallerFileName), (callback.Path, callback.ShowDialog));
+				}
+			}
+			finally
+			{
+				Settings.CurrentBookmark = null;
+			}
+		}
+
+		class DownloadCallback : IBeforeDownloadCallback
+		{
+			public string Path;
+			public bool ShowDialog;
+			public bool IsDisposed => false;
+			public void Continue(string downloadPath, bool showDialog) => (Path, ShowDialog) = (downloadPath, showDialog);
+			public void Dispose() { }
 		}
 
 		class FileDialogCallback : IFileDialogCallback

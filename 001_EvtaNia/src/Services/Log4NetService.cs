@@ -148,7 +148,7 @@ namespace EvtaNia.Services
                 // working.
                 using (var gzipStream = new GZipStream(destinationStream, CompressionMode.Compress, false))
                 using (var sourceReader = new BinaryReader(sourceStream))
-                    while (sourceReader.PeekChar() > -1)
+                    while (sourceStream.Position < sourceStream.Length)
                     {
                         // Data is copied in blocks of up to 100000 bytes. For example, a
                         // 250000-byte log is written as 100000, 100000 and 50000.

@@ -40,10 +40,15 @@ namespace EvtaNia.Shared
             {
                 GlobalExceptionHandler.Disabled = true;
 
-                using (var db = GetInstance())
-                    action.Invoke(db);
-
-                GlobalExceptionHandler.Disabled = false;
+                try
+                {
+                    using (var db = GetInstance())
+                        action.Invoke(db);
+                }
+                finally
+                {
+                    GlobalExceptionHandler.Disabled = false;
+                }
             }
         }
 
@@ -59,10 +64,15 @@ namespace EvtaNia.Shared
             {
                 GlobalExceptionHandler.Disabled = true;
 
-                using (var db = GetInstance())
-                    result = action.Invoke(db);
-
-                GlobalExceptionHandler.Disabled = false;
+                try
+                {
+                    using (var db = GetInstance())
+                        result = action.Invoke(db);
+                }
+                finally
+                {
+                    GlobalExceptionHandler.Disabled = false;
+                }
             }
 
             return result;

@@ -77,7 +77,7 @@ namespace EvtaNia.Shared
 
         public bool AddZadToSignProcess(object zadId, object userId, object certThumbprint, object password, object fileName, object[] certificate)
         {
-            if (zadId != null && int.TryParse(zadId.ToString(), out int parsedZadId) && int.TryParse(userId.ToString(), out int parsedUserId))
+            if (zadId != null && int.TryParse(zadId.ToString(), out int parsedZadId) && int.TryParse(userId?.ToString(), out int parsedUserId))
             {
                 DI.Instance.Sign.AddFOLRequest(new FOLRequestModel { FileName = fileName.ToString(), ZadId = parsedZadId, UserId = parsedUserId });
                 return true;

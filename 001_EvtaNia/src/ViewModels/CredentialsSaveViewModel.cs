@@ -60,7 +60,7 @@ namespace EvtaNia.ViewModels
                 cred.Password = Storage.Password;
             }
             else
-                _storedDomain.Credentials.Clear();
+                _storedDomain.Credentials?.Clear();
 
             SettingsManager.Instance.SetStoredDomain(_storedDomain);
         }

@@ -204,7 +204,6 @@ namespace EvtaNia.ViewModels
 			LoadBookmarks();
 			LoadCredentialsBookmark();
 			LoadCredentials();
-			// If the stored code is not in Languages, Language is null and this read throws.
 			_originalLanguageCode = Language.Code;
 
 			ChooseSignCertCommand = new DelegateCommand(ChooseSignCert);
@@ -230,7 +229,8 @@ namespace EvtaNia.ViewModels
 			UsePrintDialog = SettingsManager.Instance.UsePrintDialog;
 			SignCertificate = SettingsManager.Instance.SignCertificate;
 			DownloadFolder = SettingsManager.Instance.DownloadFolder;
-			Language = Languages.FirstOrDefault(l => l.Code == SettingsManager.Instance.LanguageCode);
+			// A stored code that is not in Languages falls back to the first, automatic, language.
+			Language = Languages.FirstOrDefault(l => l.Code == SettingsManager.Instance.LanguageCode) ?? Languages.FirstOrDefault();
 		}
 
 		void SaveGeneral()

@@ -59,7 +59,7 @@ namespace EvtaNia.ViewModels
             if (string.IsNullOrEmpty(propertyName))
                 return false;
             // An equal value returns false and raises no change event.
-            if (field.Equals(value))
+            if (EqualityComparer<T>.Default.Equals(field, value))
                 return false;
 
             field = value;
@@ -140,6 +140,8 @@ namespace EvtaNia.ViewModels
             // The summary has one line per error across all properties. For example, one error on
             // one property and two on another give three lines.
             UpdateSummary();
+
+            OnErrorsChanged(propertyName);
         }
 
         /// <summary>

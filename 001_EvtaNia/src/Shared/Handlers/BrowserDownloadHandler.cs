@@ -1,6 +1,7 @@
 using CefSharp;
 using EvtaNia.Models;
 using EvtaNia.Resources;
+using EvtaNia.Shared.Settings;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -41,9 +42,9 @@ namespace EvtaNia.Shared.Handlers
 
         /// <summary>
         /// Downloads are handled as soon as this 
-        /// method is called. The installer is saved
-        /// to the temporary folder, for other files
-        /// the user is prompted for the download location.
+        /// method is called. The installer of the current
+        /// bookmark's site is saved to the temporary folder,
+        /// for other files the user is prompted for the download location.
         /// </summary>
         /// <param name="chromiumWebBrowser"></param>
         /// <param name="browser"></param>
@@ -60,7 +61,7 @@ namespace EvtaNia.Shared.Handlers
             {
                 using (callback)
                 {
-                    if (downloadItem.SuggestedFileName.Equals(AppConstants.InstallerFileName))
+                    if (IsInstaller(downloadItem))
                         callback.Continue(Path.Combine(Path.GetTempPath(), downloadItem.SuggestedFileName), showDialog: false);
                     else
                         callback.Continue(downloadItem.SuggestedFileName, showDialog: true);
@@ -89,9 +90,10 @@ namespace EvtaNia.Shared.Handlers
              */
             if (downloadItem.IsComplete)
             {
-                if (downloadItem.SuggestedFileName.Equals(AppConstants.InstallerFileName))
+                if (IsInstaller(downloadItem))
                 {
-                    /* Ask to install if file name is the same as installer.
+                    /* Ask to install if file name is the same as installer
+                     * and it comes from the current bookmark's site.
                      */
 
                     var result = MessageBox.Show(UI.Update_Question, UI.Update_Title, MessageBoxButton.YesNo, MessageBoxImage.Question);
@@ -111,6 +113,16 @@ namespace EvtaNia.Shared.Handlers
                 }
             }
         }
+
+        /// <summary>
+        /// A download is the installer only when it has the installer's name and comes from the
+        /// host of the current bookmark, the web application this browser is for.
+        /// </summary>
+        private static bool IsInstaller(DownloadItem downloadItem)
+            => downloadItem.SuggestedFileName.Equals(AppConstants.InstallerFileName)
+                && Uri.TryCreate(downloadItem.Url, UriKind.Absolute, out var url)
+                && Uri.TryCreate(SettingsManager.Instance.CurrentBookmark?.Url, UriKind.Absolute, out var application)
+                && url.Host.Equals(application.Host, StringComparison.OrdinalIgnoreCase);
 
         #endregion Methods
     }

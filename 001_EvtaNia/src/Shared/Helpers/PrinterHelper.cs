@@ -30,8 +30,9 @@ namespace EvtaNia.Shared.Helpers
             var list = new List<PrinterModel>();
 
             // Read from <see cref="ManagementObjectSearcher"/>.
-            var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Printer");
-            foreach (var printer in searcher.Get())
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Printer"))
+            using (var printers = searcher.Get())
+            foreach (var printer in printers)
             {
                 list.Add(new PrinterModel
                 {

@@ -55,7 +55,8 @@ namespace EvtaNia.Shared.Signing
                 };
                 var signer = new PdfSignature();
                 signer.Sign(parameter);
-                if (!File.Exists(output))
+                // The output temp file exists from the start, so an empty one means nothing was written.
+                if (!File.Exists(output) || new FileInfo(output).Length == 0)
                     return Failed(EvtaNia.Resources.UI.Signing_NoOutput);
                 response.Success = true;
                 response.Data = File.ReadAllBytes(output);
