@@ -19,7 +19,7 @@ namespace LordaRen.DocSigner
 			set
 			{
 				// Assigning a path reads the whole file into InputBytes at once and clears nothing
-				// else. A null or empty path makes File.ReadAllBytes throw.
+				// else. A null or empty path clears InputBytes.
 				_inputPath = value;
 				ChangeInputPath();
 			}
