@@ -42,23 +42,23 @@ namespace LordaRen.DocSigner
         protected override void IntSignDocument(ISignatureParameter parameter)
         {
             base.IntSignDocument(parameter);
-            ICmsSignatureParameter sParamert = parameter as ICmsSignatureParameter;
-            using (SBCMS.TElSignedCMSMessage message = GetMessage(sParamert))
+            ICmsSignatureParameter cmsParameter = parameter as ICmsSignatureParameter;
+            using (SBCMS.TElSignedCMSMessage message = GetMessage(cmsParameter))
             {
                 Int32 newSignatureIndex = message.AddSignature();
                 SBCMS.TElCMSSignature signature = message.get_Signatures(newSignatureIndex);
-                signature.DigestAlgorithm = (int)GetSignatureHashAlgorithmDigest(sParamert.SignatureHashAlgorithm);
+                signature.DigestAlgorithm = GetSignatureHashAlgorithmDigest(cmsParameter.SignatureHashAlgorithm);
                 // The fingerprint uses the same hash algorithm as the digest.
-                signature.FingerprintAlgorithm = (int)GetSignatureHashAlgorithmDigest(sParamert.SignatureHashAlgorithm);
+                signature.FingerprintAlgorithm = GetSignatureHashAlgorithmDigest(cmsParameter.SignatureHashAlgorithm);
                 // Local time, not UTC.
                 signature.SigningTime = DateTime.Now;
                 // Needs the concrete SignatureCertificate type. Any other ISignatureCertificate
                 // implementation fails here with a cast error.
                 signature.Sign(((SignatureCertificate)parameter.UserCertificate).Certificate, null);
-                using (System.IO.MemoryStream sIs = new System.IO.MemoryStream())
+                using (System.IO.MemoryStream stream = new System.IO.MemoryStream())
                 {
-                    message.Save(sIs);
-                    parameter.InputBytes = sIs.ToArray();
+                    message.Save(stream);
+                    parameter.InputBytes = stream.ToArray();
                 }
             }
         }
@@ -108,9 +108,9 @@ namespace LordaRen.DocSigner
             
             CmsSignatureInfo sInfo = new CmsSignatureInfo();
             // Reads the whole content into memory. Signers are listed in the message's own order.
-            byte[] vl = new byte[message.Content.Size];
-            message.Content.Read(ref vl, 0, vl.Length, 0);
-            sInfo.Content = vl;
+            byte[] content = new byte[message.Content.Size];
+            message.Content.Read(ref content, 0, content.Length, 0);
+            sInfo.Content = content;
             for (int i = 0; i < message.SignatureCount; i++)
             {
                 SignatureSigner sSigner = new SignatureSigner();

@@ -14,17 +14,12 @@ using static SBPDFSecurity.__Global;
 
 namespace LordaRen.DocSigner
 {
-    using System;
-    using System.IO;
     using System.Runtime.ExceptionServices;
 
     using System.Security.Cryptography;
     using System.Security.Cryptography.X509Certificates;
 
-    using SBPDF;
-
     using SBHTTPSClient;
-    using SBHTTPTSPClient;
 
 
     /// <summary>
@@ -81,20 +76,20 @@ namespace LordaRen.DocSigner
         /// </summary>
         protected override void IntSignDocument(ISignatureParameter parameter)
         {
-            IPdfSignatureParameter mySignatureParameter = parameter as IPdfSignatureParameter;
+            IPdfSignatureParameter pdfParameter = parameter as IPdfSignatureParameter;
 
-            base.IntSignDocument(mySignatureParameter);
+            base.IntSignDocument(pdfParameter);
 
-            string TempFileName = Path.GetTempFileName();
+            string tempFileName = Path.GetTempFileName();
             bool result = false;
             try
             {
                 // The library opens the document from a stream and writes the signature into it. A
                 // read-write file stream is used so the saved result can be read back in the
                 // finally block.
-                File.WriteAllBytes(TempFileName, parameter.InputBytes);
+                File.WriteAllBytes(tempFileName, parameter.InputBytes);
 
-                using (FileStream io = new FileStream(TempFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite))
+                using (FileStream io = new FileStream(tempFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite))
                 {
                     using (TElPDFDocument pdfDoc = new TElPDFDocument())
                     {
@@ -109,7 +104,7 @@ namespace LordaRen.DocSigner
                         // enhanced.
                         secHandler.PAdESSignatureType = TSBPAdESSignatureType.pastBasic;
 
-                        if (mySignatureParameter.SignatureType.Equals(PdfSignatureType.PAdES))
+                        if (pdfParameter.SignatureType.Equals(PdfSignatureType.PAdES))
                             secHandler.PAdESSignatureType = TSBPAdESSignatureType.pastEnhanced;
 
                         if (secHandler.PAdESSignatureType.Equals(TSBPAdESSignatureType.pastEnhanced))
@@ -117,10 +112,10 @@ namespace LordaRen.DocSigner
                             // A timestamp client is attached only for enhanced signatures that
                             // have a non-empty server URI. Otherwise no timestamp is requested.
                             if (!string.IsNullOrEmpty(parameter.TimeStampServerUri))
-                                secHandler.TSPClient = GetTSAClient(mySignatureParameter);
+                                secHandler.TSPClient = GetTSAClient(pdfParameter);
                         }
 
-                        secHandler.HashAlgorithm = GetSignatureHashAlgorithmDigest(mySignatureParameter.SignatureHashAlgorithm);
+                        secHandler.HashAlgorithm = GetSignatureHashAlgorithmDigest(pdfParameter.SignatureHashAlgorithm);
 
                         #region OrganizeStorage
                         TElMemoryCertStorage outStore;
@@ -164,10 +159,10 @@ namespace LordaRen.DocSigner
                         }
                         else
                         {
-                            SignatureCertificate userCertificate = SignatureCertificate.GetSignatureCertificate(mySignatureParameter.UserCertificate);
+                            SignatureCertificate userCertificate = SignatureCertificate.GetSignatureCertificate(pdfParameter.UserCertificate);
                             // For PAdES the signer's whole chain goes into the store; otherwise
                             // only the signer certificate does.
-                            outStore = ReOrganizeStorage(userCertificate, userCertificate.Storage, mySignatureParameter.SignatureType.Equals(PdfSignatureType.PAdES));
+                            outStore = ReOrganizeStorage(userCertificate, userCertificate.Storage, pdfParameter.SignatureType.Equals(PdfSignatureType.PAdES));
                         }
 
                         secHandler.CertStorage = outStore;
@@ -199,29 +194,29 @@ namespace LordaRen.DocSigner
                         // Empty author, location and contact fall back to the certificate
                         // subject's common name, locality and e-mail. With no certificate they
                         // stay empty.
-                        string author = mySignatureParameter.Author;
+                        string author = pdfParameter.Author;
                         if (string.IsNullOrEmpty(author) && certificate != null)
                             author = certificate.SubjectName.CommonName;
 
-                        string location = mySignatureParameter.Location;
+                        string location = pdfParameter.Location;
                         if (string.IsNullOrEmpty(location) && certificate != null)
                             location = certificate.SubjectName.Locality;
 
-                        string contact = mySignatureParameter.Contact;
+                        string contact = pdfParameter.Contact;
                         if (string.IsNullOrEmpty(contact) && certificate != null)
                             contact = certificate.SubjectName.EMailAddress;
 
                         signature.Handler = secHandler;
-                        signature.Invisible = mySignatureParameter.Invisible;
+                        signature.Invisible = pdfParameter.Invisible;
                         // Recorded in UTC, not local time.
                         signature.SigningTime = DateTime.UtcNow;
                         signature.AuthorName = author;
                         signature.Location = location;
                         signature.ContactInfo = contact;
-                        signature.Reason = mySignatureParameter.Reason;
+                        signature.Reason = pdfParameter.Reason;
 
-                        if (mySignatureParameter.SignatureWidget != null)
-                            SetWidgetProperties(signature.WidgetProps, mySignatureParameter.SignatureWidget);
+                        if (pdfParameter.SignatureWidget != null)
+                            SetWidgetProperties(signature.WidgetProps, pdfParameter.SignatureWidget);
 
                         result = true;
                         // Passing true saves the changes into the temp file stream before the
@@ -237,8 +232,8 @@ namespace LordaRen.DocSigner
                 // error.
                 parameter.InputBytes = null;
                 if (result)
-                    parameter.InputBytes = File.ReadAllBytes(TempFileName);
-                File.Delete(TempFileName);
+                    parameter.InputBytes = File.ReadAllBytes(tempFileName);
+                File.Delete(tempFileName);
             }
         }
 

@@ -42,9 +42,7 @@ namespace LordaRen.DocSigner
 
         private string SerializeRequest(SealRequest request)
         {
-            var res = JsonConvert.SerializeObject(request, serializerSettings);
-
-            return res;
+            return JsonConvert.SerializeObject(request, serializerSettings);
         }
 
         private SealResponse DeserializeResponse(string response)

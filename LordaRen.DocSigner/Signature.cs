@@ -10,19 +10,13 @@ using SBHTTPTSPClient;
 
 namespace LordaRen.DocSigner
 {
-    using System;
-    using System.IO;
-    using System.Collections.Generic;
     using System.Runtime.ExceptionServices;
 
     using System.Security.Cryptography;
     using System.Security.Cryptography.X509Certificates;
 
     using SBWinCertStorage;
-    using SBHTTPTSPClient;
-    using SBCustomCertStorage;
     using SBUtils;
-    using SBX509;
     using SBX509Ext;
     using SBRDN;
     using SBRandom;
@@ -35,7 +29,7 @@ namespace LordaRen.DocSigner
         /// <summary>
         /// Maps library error codes to constant names. It is filled once by InitErrCode.
         /// </summary>
-        private static Dictionary<int, string> diErr = new Dictionary<int, string>();
+        private static Dictionary<int, string> errorNames = new Dictionary<int, string>();
 
         /// <summary>
         /// The resolver must be registered before any SecureBlackbox type is loaded, so it is
@@ -77,11 +71,11 @@ namespace LordaRen.DocSigner
         protected TElHTTPTSPClient GetTSAClient(ITimeStampParameter parameter)
         {
             TElHTTPTSPClient client = new TElHTTPTSPClient();
-            TElHTTPSClient client2 = new TElHTTPSClient();
-            client2.OnCertificateValidate += HTTPClient_OnCertificateValidate;
+            TElHTTPSClient httpClient = new TElHTTPSClient();
+            httpClient.OnCertificateValidate += HTTPClient_OnCertificateValidate;
 
             if (parameter.TimeStampAuthType.Equals(TimeStampAuthType.Password))
-                client2.RequestParameters = new TElHTTPRequestParams()
+                httpClient.RequestParameters = new TElHTTPRequestParams()
                 {
                     Username = parameter.TimeStampUserName,
                     Password = parameter.TimeStampUserPassword
@@ -91,10 +85,10 @@ namespace LordaRen.DocSigner
                 SignatureCertificate cert = SignatureCertificate.GetSignatureCertificate(parameter.TimeStampAuthCertificate);
                 TElMemoryCertStorage inlineStore = new TElMemoryCertStorage();
                 inlineStore.Add(cert.Certificate, true);
-                client2.ClientCertStorage = inlineStore;
+                httpClient.ClientCertStorage = inlineStore;
             }
 
-            client.HTTPClient = client2;
+            client.HTTPClient = httpClient;
             client.URL = parameter.TimeStampServerUri;
             client.IncludeCertificates = true;
             client.HashAlgorithm = GetSignatureHashAlgorithmDigest(parameter.TimeStampHashAlgorithm);
@@ -301,12 +295,12 @@ namespace LordaRen.DocSigner
 
                     int errorCode = (int)field.GetValue(field);
 
-                    if (diErr.ContainsKey(errorCode))
+                    if (errorNames.ContainsKey(errorCode))
                     {
                         continue;
                     }
 
-                    diErr.Add(errorCode, field.Name);
+                    errorNames.Add(errorCode, field.Name);
                 }
             }
         }
@@ -332,21 +326,21 @@ namespace LordaRen.DocSigner
         /// </summary>
         public static byte[] StringToByteArray(string hex)
         {
-            string ha = hex.Trim();
+            string trimmed = hex.Trim();
 
-            int len = ha.Length;
+            int len = trimmed.Length;
 
-            byte[] ba = new byte[len / 2];
+            byte[] bytes = new byte[len / 2];
             for (int i = 0; i < len; i += 2)
-                ba[i / 2] = Convert.ToByte(ha.Substring(i, 2), 16);
+                bytes[i / 2] = Convert.ToByte(trimmed.Substring(i, 2), 16);
 
-            return ba;
+            return bytes;
         }
 
         public static string ErrorString(int err)
         {
             // Unknown codes come back as their decimal text.
-            return diErr.ContainsKey(err) ? diErr[err] : err.ToString();
+            return errorNames.ContainsKey(err) ? errorNames[err] : err.ToString();
         }
 
         #region Tools

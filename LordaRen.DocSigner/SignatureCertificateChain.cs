@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Linq.Expressions;
 
 namespace LordaRen.DocSigner
 {
@@ -12,7 +11,7 @@ namespace LordaRen.DocSigner
     [ClassInterface(ClassInterfaceType.None)]
     public class SignatureCertificateChain : ISignatureCertificateChain
     {
-        private List<ISignatureCertificate> liCert = new List<ISignatureCertificate>();
+        private List<ISignatureCertificate> _certificates = new List<ISignatureCertificate>();
         #region Properties
         /// <summary>
         /// Возвращает состояние цепочки сертификатов.
@@ -43,7 +42,7 @@ namespace LordaRen.DocSigner
         {
             get
             {
-                return liCert.Count == 0 ? null : liCert[liCert.Count - 1];
+                return _certificates.Count == 0 ? null : _certificates[_certificates.Count - 1];
             }
         }
 
@@ -57,7 +56,7 @@ namespace LordaRen.DocSigner
         {
             get
             {
-                return liCert.Count == 0 ? null : liCert[0];
+                return _certificates.Count == 0 ? null : _certificates[0];
             }
         }
         #endregion
@@ -67,20 +66,20 @@ namespace LordaRen.DocSigner
         /// </summary>
         public SignatureCertificateChain() { }
         /// <summary>
-        /// Walks upward by looking up CAKeyIdentifier in diCert, which is keyed by KeyIdentifier.
+        /// Walks upward by looking up CAKeyIdentifier in certificatesByKey, which is keyed by KeyIdentifier.
         /// Example: E (issuer key A), I (key A, issuer key R), R (key R, issuer key R) gives [E, I,
         /// R]. The walk stops at R because R names itself. It also stops after adding a certificate
         /// whose own key or issuer key is absent from the dictionary.
         /// </summary>
-        internal SignatureCertificateChain(System.Collections.Generic.Dictionary<string, ISignatureCertificate> diCert, ISignatureCertificate cert)
+        internal SignatureCertificateChain(System.Collections.Generic.Dictionary<string, ISignatureCertificate> certificatesByKey, ISignatureCertificate cert)
         {
             do
             {
-                liCert.Add(cert);
-                if (!diCert.Keys.Contains(cert.KeyIdentifier) || !diCert.Keys.Contains(cert.CAKeyIdentifier)) return;
-                cert = diCert[cert.CAKeyIdentifier];
+                _certificates.Add(cert);
+                if (!certificatesByKey.Keys.Contains(cert.KeyIdentifier) || !certificatesByKey.Keys.Contains(cert.CAKeyIdentifier)) return;
+                cert = certificatesByKey[cert.CAKeyIdentifier];
             }
-            while (!liCert.Contains(cert));
+            while (!_certificates.Contains(cert));
         }
 
         /// <summary>
@@ -95,7 +94,7 @@ namespace LordaRen.DocSigner
             // A parent not found gives -2 here and null is returned. The end certificate has no
             // child.
             int indx = Index(parent) - 1;
-            if (indx >= 0) return liCert[indx];
+            if (indx >= 0) return _certificates[indx];
             else return null;
         }
 
@@ -109,7 +108,7 @@ namespace LordaRen.DocSigner
         public ISignatureCertificate Parent(ISignatureCertificate child)
         {
             int indx = Index(child) + 1;
-            if (indx > 0 && indx < liCert.Count) return liCert[indx];
+            if (indx > 0 && indx < _certificates.Count) return _certificates[indx];
             else return null;
         }
 
@@ -117,11 +116,11 @@ namespace LordaRen.DocSigner
         /// Matches by KeyIdentifier, not by reference, so a separate wrapper of the same
         /// certificate is found.
         /// </summary>
-        private int Index(ISignatureCertificate parent)
+        private int Index(ISignatureCertificate certificate)
         {
-            if (parent == null) return -1;
-            else return liCert.FindIndex(t => t.KeyIdentifier == parent.KeyIdentifier);
+            if (certificate == null) return -1;
+            else return _certificates.FindIndex(t => t.KeyIdentifier == certificate.KeyIdentifier);
         }
-        internal void Add(ISignatureCertificate certificate) { liCert.Add(certificate); }
+        internal void Add(ISignatureCertificate certificate) { _certificates.Add(certificate); }
     }
 }

@@ -104,25 +104,25 @@ namespace LordaRen.DocSigner
 		internal void SetSigner(TElSignedCMSMessage message, int signatureIndex)
 		{
 			// signatureIndex must be a valid index into the message's signatures.
-			TElCMSSignature sign = message.get_Signatures(signatureIndex);
-			SigningTime = sign.SigningTime;
+			TElCMSSignature signature = message.get_Signatures(signatureIndex);
+			SigningTime = signature.SigningTime;
 
-			TElCertificateLookup like = new TElCertificateLookup();
-			like.Options = 2;
+			TElCertificateLookup lookup = new TElCertificateLookup();
+			lookup.Options = 2;
 			// Find the signer's certificate in the message, by issuer and serial number or
 			// otherwise by subject key identifier.
-			if (sign.Signer.IssuerType == TSBPKCS7IssuerType.itIssuerAndSerial)
+			if (signature.Signer.IssuerType == TSBPKCS7IssuerType.itIssuerAndSerial)
 			{
-				like.IssuerRDN.Assign(sign.Signer.Issuer);
-				like.SerialNumber = sign.Signer.SerialNumber;
-				like.Criteria = 1025;
+				lookup.IssuerRDN.Assign(signature.Signer.Issuer);
+				lookup.SerialNumber = signature.Signer.SerialNumber;
+				lookup.Criteria = 1025;
 			}
 			else
 			{
-				like.SubjectKeyIdentifier = sign.Signer.SubjectKeyIdentifier;
-				like.Criteria = 128;
+				lookup.SubjectKeyIdentifier = signature.Signer.SubjectKeyIdentifier;
+				lookup.Criteria = 128;
 			}
-			int index = message.Certificates.FindFirst(like);
+			int index = message.Certificates.FindFirst(lookup);
 			// Without a match, Certificate keeps its earlier value.
 			if (index > -1)
 			{
@@ -135,13 +135,13 @@ namespace LordaRen.DocSigner
 			// FirstTimeStamp 09:00 and LastTimeStamp 11:00.
 			FirstTimeStamp = DateTime.MaxValue;
 			LastTimeStamp = DateTime.MinValue;
-			for (int j = 0; j < sign.TimestampCount; j++)
+			for (int j = 0; j < signature.TimestampCount; j++)
 			{
-				TElCMSTimestamp time = sign.get_Timestamps(j);
-				if (FirstTimeStamp > time.Info.Time)
-					FirstTimeStamp = time.Info.Time;
-				if (LastTimeStamp < time.Info.Time)
-					LastTimeStamp = time.Info.Time;
+				TElCMSTimestamp timestamp = signature.get_Timestamps(j);
+				if (FirstTimeStamp > timestamp.Info.Time)
+					FirstTimeStamp = timestamp.Info.Time;
+				if (LastTimeStamp < timestamp.Info.Time)
+					LastTimeStamp = timestamp.Info.Time;
 			}
 		}
 	}

@@ -128,12 +128,12 @@ namespace LordaRen.DocSigner
 		public ISignatureCertificate FindCertificateBySerialNumber(string serialNumber)
 		{
 			// fill search parameters
-			TElCertificateLookup like = new TElCertificateLookup();
-			like.Options = 2;
-			like.SerialNumber = Signature.StringToByteArray(serialNumber);						// serial number
-			like.Criteria = 1024;
+			TElCertificateLookup lookup = new TElCertificateLookup();
+			lookup.Options = 2;
+			lookup.SerialNumber = Signature.StringToByteArray(serialNumber);						// serial number
+			lookup.Criteria = 1024;
 
-			int index = Storage.FindFirst(like);
+			int index = Storage.FindFirst(lookup);
 			if (index == -1)
 				return null;
 
@@ -143,12 +143,12 @@ namespace LordaRen.DocSigner
 		public ISignatureCertificate FindCertificateByKeyIdentifier(string identifier)
 		{
 			// fill search parameters
-			TElCertificateLookup like = new TElCertificateLookup();
-			like.Options = 2;
-			like.SubjectKeyIdentifier = Signature.StringToByteArray(identifier);
-			like.Criteria = 128;
+			TElCertificateLookup lookup = new TElCertificateLookup();
+			lookup.Options = 2;
+			lookup.SubjectKeyIdentifier = Signature.StringToByteArray(identifier);
+			lookup.Criteria = 128;
 
-			int index = Storage.FindFirst(like);
+			int index = Storage.FindFirst(lookup);
 			if (index == -1)
 				return null;
 

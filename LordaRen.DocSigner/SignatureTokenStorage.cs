@@ -127,25 +127,25 @@ namespace LordaRen.DocSigner
 		// -----------------------------------------------------------------------
 		public string InitializeToken(ISignatureTokenSlot slot, string password)
 		{
-			// The slot must already be in Tokens, matched by label and serial. Otherwise tkn is
+			// The slot must already be in Tokens, matched by label and serial. Otherwise token is
 			// null and the next line throws.
-			SignatureTokenSlot tkn;
+			SignatureTokenSlot token;
 			lock (_tokensLock)
-				tkn = Tokens.
+				token = Tokens.
 							FirstOrDefault(t => t.TokenName == slot.TokenName &&
 									t.TokenSerial == slot.TokenSerial) as SignatureTokenSlot;
-			var session = ((TElPKCS11CertStorage)Storage).OpenSession((int)tkn.Slot.SlotID, true);
+			var session = ((TElPKCS11CertStorage)Storage).OpenSession((int)token.Slot.SlotID, true);
 
 			// Login is skipped when the slot is already logged in. A failed login closes the new
 			// session.
-			if (!tkn.Slot.LoggedIn)
+			if (!token.Slot.LoggedIn)
 				Login(session, password);
 
 			// The earlier session is closed once the new one holds the login.
-			if (tkn.Session != null)
-				((TElPKCS11CertStorage)Storage).Module.CloseSession(tkn.Session);
-			tkn.Session = session;
-			slot = tkn;
+			if (token.Session != null)
+				((TElPKCS11CertStorage)Storage).Module.CloseSession(token.Session);
+			token.Session = session;
+			slot = token;
 
 			return null;
 		}

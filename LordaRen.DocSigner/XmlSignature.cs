@@ -243,12 +243,12 @@ namespace LordaRen.DocSigner
         /// </summary>
         protected virtual XmlDocument IntMergeDetachedSignaturesXml(XmlDocument firstSignature, XmlDocument secondSignature)
         {
-            using (var streamFirststSignature = new MemoryStream())
+            using (var streamFirstSignature = new MemoryStream())
             using (var streamSecondSignature = new MemoryStream())
             {
-                firstSignature.Save(streamFirststSignature);
+                firstSignature.Save(streamFirstSignature);
                 secondSignature.Save(streamSecondSignature);
-                using (var streamSignatures = new MemoryStream(MergeDetachedSignaturesBytes(streamFirststSignature.ToArray(), streamSecondSignature.ToArray())))
+                using (var streamSignatures = new MemoryStream(MergeDetachedSignaturesBytes(streamFirstSignature.ToArray(), streamSecondSignature.ToArray())))
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.PreserveWhitespace = true;
@@ -557,21 +557,21 @@ namespace LordaRen.DocSigner
         private void Signer_OnFormatElement(object Sender, TElXMLDOMElement Element, int Level, string Path, ref string StartTagWhitespace, ref string EndTagWhitespace)
         {
             StartTagWhitespace = "\n";
-            string Whitespace = new string('\t', Level - 1);
+            string whitespace = new string('\t', Level - 1);
 
-            StartTagWhitespace += Whitespace;
+            StartTagWhitespace += whitespace;
             if (Element.FirstChild == null)
                 return;
 
-            bool NeedEndTagWhitespace = false;
+            bool needEndTagWhitespace = false;
 
-            for (TElXMLDOMNode N = Element.FirstChild; N != null; N = N.NextSibling)
+            for (TElXMLDOMNode node = Element.FirstChild; node != null; node = node.NextSibling)
             {
                 // DOM node type 1 is an element node; text, comment and other child nodes do not
                 // count.
-                if (N.NodeType == ElementNodeType)
+                if (node.NodeType == ElementNodeType)
                 {
-                    NeedEndTagWhitespace = true;
+                    needEndTagWhitespace = true;
                     break;
                 }
             }
@@ -579,8 +579,8 @@ namespace LordaRen.DocSigner
             // The closing tag moves to its own line only when the element has an element child.
             // Leaf and text-only elements keep their closing tag inline, so their text content is
             // not padded.
-            if (NeedEndTagWhitespace)
-                EndTagWhitespace = "\n" + Whitespace;
+            if (needEndTagWhitespace)
+                EndTagWhitespace = "\n" + whitespace;
         }
 
         /// <summary>
@@ -807,7 +807,7 @@ namespace LordaRen.DocSigner
         private XmlSignatureInfo InternalValidateManipulate(IXmlValidateParameter parameter, SignatureAction action)
         {
             TElXMLVerifier verifier = null;
-            TElXMLDOMDocument elXml = null;
+            TElXMLDOMDocument detachedDocument = null;
             XmlSignatureSigner signer = null;
             XmlSignatureInfo signInfo = new XmlSignatureInfo();
             signInfo.ValidationResult.Add(new SignatureValidationItem()
@@ -821,7 +821,7 @@ namespace LordaRen.DocSigner
             var document = this.GetDocument(parameter, parameter.InputBytes);
             try
             {
-                if (isDetached) elXml = this.GetDocument(parameter,parameter.InputDetachedBytes);
+                if (isDetached) detachedDocument = this.GetDocument(parameter,parameter.InputDetachedBytes);
                 TElXMLNamespaceMap nspMgr = new TElXMLNamespaceMap();
                 nspMgr.AddNamespace("dsig", "http://www.w3.org/2000/09/xmldsig#");
                 var nodes = document.SelectNodes("//dsig:Signature", nspMgr);
@@ -829,7 +829,7 @@ namespace LordaRen.DocSigner
                 for (int i = 0; i < nodes.Count; i++)
                 {
                     var node = nodes[i];
-                    verifier = this.GetVerifier(i, (TElXMLDOMElement)node, document, elXml, out signer);
+                    verifier = this.GetVerifier(i, (TElXMLDOMElement)node, document, detachedDocument, out signer);
                     // XAdES details are read, and for AddTimeStamp the timestamp is added, before
                     // ValidateSignature runs on the same verifier.
                     if (signer is XadesSignatureSigner) this.ManipulateWithXades(parameter, action, signInfo, signer, verifier, document);
@@ -853,7 +853,7 @@ namespace LordaRen.DocSigner
             }
             finally
             {
-                if (elXml != null) elXml.Dispose();
+                if (detachedDocument != null) detachedDocument.Dispose();
             }
             signInfo.IsValidated = parameter.CanValidate;
             return signInfo;
