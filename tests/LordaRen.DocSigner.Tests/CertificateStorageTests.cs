@@ -9,7 +9,7 @@ using Xunit;
 
 namespace LordaRen.DocSigner.Tests
 {
-	/// <summary>Jobs 14 (file and Windows storages, certificate details, chains) and 15 (factory, parameter validation).</summary>
+	/// <summary>File and Windows storages, certificate details, chains; the factory and parameter validation.</summary>
 	public class CertificateStorageTests
 	{
 		private static readonly X509Certificate2 Root = TestCertificates.Make("CN=Test Root, O=Test Org", null, true);

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace LordaRen.DocSigner.Tests
 {
-	/// <summary>CMS signatures (job 11): sign attached/detached, add a signer, validate.</summary>
+	/// <summary>CMS signatures: sign attached/detached, add a signer, validate.</summary>
 	public class CmsTests
 	{
 		private static readonly byte[] Content = Encoding.UTF8.GetBytes("CMS content to sign");

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace LordaRen.DocSigner.Tests
 {
-	/// <summary>Job 13: OfficeSignature signs OOXML, OpenDocument, XPS and binary documents.</summary>
+	/// <summary>OfficeSignature signs OOXML, OpenDocument, XPS and binary documents.</summary>
 	public class OfficeTests
 	{
 		private const string Types = "http://schemas.openxmlformats.org/package/2006/content-types";

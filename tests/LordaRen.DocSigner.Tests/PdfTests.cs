@@ -18,7 +18,7 @@ using Xunit;
 
 namespace LordaRen.DocSigner.Tests
 {
-	/// <summary>PDF signatures (jobs 9 and 10): local, PAdES with time-stamp, external sealing; validation.</summary>
+	/// <summary>PDF signatures: local, PAdES with time-stamp, external sealing; validation.</summary>
 	public class PdfTests
 	{
 		private const string TimeStampOid = "1.2.840.113549.1.9.16.2.14";

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LordaRen.DocSigner.Tests
 {
-	/// <summary>PKCS#11 token storage (job 14) over the device stand-in; every test takes out the tokens it puts in.</summary>
+	/// <summary>PKCS#11 token storage over the device stand-in; every test takes out the tokens it puts in.</summary>
 	public class TokenStorageTests
 	{
 		private static string Driver(StorageTokenType type) => SignatureTokenStorage.GetDriverName(type);

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace LordaRen.DocSigner.Tests
 {
-	/// <summary>Job 12: XML and XAdES signatures through XmlSignature.</summary>
+	/// <summary>XML and XAdES signatures through XmlSignature.</summary>
 	public class XmlTests
 	{
 		private static readonly X509Certificate2 Cert = TestCertificates.Make("CN=Xml Signer, O=Test Org");
