@@ -157,7 +157,7 @@ namespace EvtaNia
             Process.GetCurrentProcess().Kill();
         }
 
-        #region urile
+        #region Incoming URLs
 
         /// <summary>
         /// This is the sending side of the pipe. Connect gives up after 1000 ms when no instance is

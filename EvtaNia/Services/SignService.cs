@@ -102,9 +102,9 @@ namespace EvtaNia.Services
                 // select only currently valid certificates
                 var certs = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
                 // selection dialogue
-                var fcollection = X509Certificate2UI.SelectFromCollection(certs, UI.Signing_ChooseCert_Title, UI.Signing_ChooseCert_Message, X509SelectionFlag.SingleSelection);
+                var selected = X509Certificate2UI.SelectFromCollection(certs, UI.Signing_ChooseCert_Title, UI.Signing_ChooseCert_Message, X509SelectionFlag.SingleSelection);
                 // get selected certificate
-                var cert = fcollection.Count > 0 ? fcollection[0] : null;
+                var cert = selected.Count > 0 ? selected[0] : null;
                 store.Close();
                 return cert;
             }

@@ -86,9 +86,7 @@ namespace EvtaNia.Shared
         {
             var collection = db.GetCollection<T>(entityName);
             // This returns the first match, or null when there is none.
-            var item = collection.FindOne(select);
-
-            return item;
+            return collection.FindOne(select);
         }
 
         public static int Delete<T>(this LiteDatabase db, string entityName,
@@ -96,9 +94,7 @@ namespace EvtaNia.Shared
         {
             var collection = db.GetCollection<T>(entityName);
             // This returns the number of deleted documents; 0 when nothing matched.
-            var count = collection.DeleteMany(predicate);
-
-            return count;
+            return collection.DeleteMany(predicate);
         }
 
         /// <summary>

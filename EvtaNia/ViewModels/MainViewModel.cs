@@ -26,8 +26,9 @@ namespace EvtaNia.ViewModels
         private bool _hasDownloads = false;
         private bool _isDownloading = false;
         /// <summary>
-        /// While set, the setter drops assignments to CurrentBookmark without storing or notifying.
-        /// ReloadBookmarks uses this to swap the collection without losing the selection.
+        /// While set, the Url and CurrentBookmark setters drop assignments without storing or
+        /// notifying. ReloadBookmarks uses them to swap the collection without losing the
+        /// selection or the page on screen.
         /// </summary>
         private bool _lockUrl = false;
         private bool _lockBookmark = false;
@@ -334,15 +335,15 @@ namespace EvtaNia.ViewModels
                 });
             }
 
-            bool FilterDownloads(DownloadItemModel di) =>
+            bool IsFinished(DownloadItemModel di) =>
                 di.Status == DownloadItemStatus.Cancelled || di.Status == DownloadItemStatus.Completed;
 
             // At most one entry is added per call, so removing one is enough. Example: with 16
             // finished items, the lowest finished one, which is the oldest since new items go on
             // top, is dropped, leaving 15.
-            var count = Downloads.Count(FilterDownloads);
+            var count = Downloads.Count(IsFinished);
             if (count > MaxDownloadedItems)
-                Downloads.Remove(Downloads.Last(FilterDownloads));
+                Downloads.Remove(Downloads.Last(IsFinished));
 
             // Both flags are recomputed from the whole list on every update.
             HasDownloads = Downloads.Any();

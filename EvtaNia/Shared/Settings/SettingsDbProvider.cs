@@ -16,8 +16,7 @@ namespace EvtaNia.Shared.Settings
         public string GetSettings(string key, string defaultValue = "")
         {
             var item = DbStorage.Use(db => DbStorage.Select<SettingsDbEntity>(db, SettingsEntity, r => r.Name == key));
-            var value = item?.Value;
-            return value ?? defaultValue;
+            return item?.Value ?? defaultValue;
         }
 
         public void SetSettings(string key, string value)

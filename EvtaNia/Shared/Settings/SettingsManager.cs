@@ -210,8 +210,7 @@ namespace EvtaNia.Shared.Settings
 
         public StoredDomainModel GetStoredDomain(string url)
         {
-            var storedDomain = _provider.GetStoredDomain(url);
-            return storedDomain;
+            return _provider.GetStoredDomain(url);
         }
 
         public void SetStoredDomain(StoredDomainModel storedDomain)
@@ -242,16 +241,16 @@ namespace EvtaNia.Shared.Settings
 
         private static void MigrateToDb()
         {
-            var fromProvider = new SettingsManager(new SettingsConfigProvider());
+            var fromManager = new SettingsManager(new SettingsConfigProvider());
             var toManager = new SettingsManager(new SettingsDbProvider());
             // Migrate
             toManager.UseDb = true;
-            toManager.DefaultPrinter = fromProvider.DefaultPrinter;
-            toManager.LanguageCode = fromProvider.LanguageCode;
-            toManager.SignCertificate = fromProvider.SignCertificate;
-            toManager.DownloadFolder = fromProvider.DownloadFolder;
-            toManager.DefaultBookmark = fromProvider.DefaultBookmark;
-            toManager.SetBookmarks(fromProvider.GetBookmarks());
+            toManager.DefaultPrinter = fromManager.DefaultPrinter;
+            toManager.LanguageCode = fromManager.LanguageCode;
+            toManager.SignCertificate = fromManager.SignCertificate;
+            toManager.DownloadFolder = fromManager.DownloadFolder;
+            toManager.DefaultBookmark = fromManager.DefaultBookmark;
+            toManager.SetBookmarks(fromManager.GetBookmarks());
         }
     }
 }
