@@ -658,7 +658,7 @@ namespace LordaRen.DocSigner
                     // Adds an Id to the input element itself, so the signed output carries new
                     // attributes, for example "id-" followed by the decimal form of a random
                     // 32-bit value.
-                    string newId = "id-" + SBStrUtils.__Global.IntToStr((long)SBRandom.__Global.SBRndGenerate(uint.MaxValue));
+                    string newId = "id-" + SBStrUtils.__Global.IntToStr(SBRandom.__Global.SBRndGenerate(uint.MaxValue));
                     element.SetAttribute("Id", newId);
                     uri = "#" + newId;
                 }
