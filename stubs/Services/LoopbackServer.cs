@@ -72,6 +72,7 @@ namespace LordaRen.Services
 		private void Serve(HttpListenerContext context)
 		{
 			using HttpListenerResponse response = context.Response;
+			response.KeepAlive = false;
 			using var body = new MemoryStream();
 			context.Request.InputStream.CopyTo(body);
 			if (_authorization != null && context.Request.Headers["Authorization"] != _authorization)
